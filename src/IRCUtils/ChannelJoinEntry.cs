@@ -1,0 +1,7 @@
+namespace IRCUtils
+{
+    public struct ChannelJoinEntry
+    {
+        public string Name, Key;
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace IRCUtils
+{
+	public interface IAutoCompleteSource {
+		LinkedList<string> GetACStrings();
+		string GetACChanTypes();
+	}
+}

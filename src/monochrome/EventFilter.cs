@@ -1,0 +1,4 @@
+namespace monochrome
+{
+    public delegate object EventFilter(IRCUtils.IRCEvent e);
+}

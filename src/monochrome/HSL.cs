@@ -1,0 +1,7 @@
+namespace monochrome
+{
+    public struct HSL
+    {
+        public double Hue, Saturation, Luminance;
+    }
+}

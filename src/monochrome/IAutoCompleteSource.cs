@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace monochrome
+{
+    public interface IAutoCompleteSource
+    {
+        LinkedList<string> GetACStrings();
+        string GetACChanTypes();
+    };
+}
