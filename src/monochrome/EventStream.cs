@@ -39,7 +39,6 @@ namespace monochrome
         }
 
         public async Task<object> WaitFor(EventFilter filter) { return (await WaitFor(filter, ReplyTimeOut)); }
-        public async Task<object> WaitFor(Func<IRCUtils.IRCEvent, object> filter) { return (await WaitFor(filter, ReplyTimeOut)); }
 
         public async Task<object> WaitFor(Func<IRCUtils.IRCEvent, object> filter, TimeSpan timeout)
         {

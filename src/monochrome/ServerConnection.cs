@@ -1962,7 +1962,7 @@ namespace monochrome
                     ((tokens.Length >= 5 ? Convert.ToUInt64 (tokens [4]) : ulong.MaxValue));
 
                 DCCMode mode =
-                    ((action == "TSEND") ? DCCMode.SendTurbo : DCCMode.Send);
+                    ((action == "TSEND") ? DCCMode.TSend : DCCMode.Send);
 
                 DCCDescription desc = new DCCDescription (sourceNick,
                     inFileName, remotePort, mode, remoteHostName);
