@@ -32,7 +32,7 @@ namespace monochrome {
         public static string ReadStructField(XmlNode node, string name) {
             foreach (XmlNode entry in node.ChildNodes) {
                 if (entry.Name == "entry") {
-                    if (entry.Attributes.GetNamedItem("name") is XmlAttribute nameAttr && nameAttr.Value == name) {
+                    if (entry.Attributes.GetNamedItem("name") is XmlAttribute nameAttr && nameAttr.Value == XmlConvert.EncodeName(name)) {
                         if (entry.Attributes.GetNamedItem("value") is XmlAttribute valueAttr) {
                             return valueAttr.Value;
                         }
