@@ -282,7 +282,7 @@ namespace monochrome
 
         void OnPreferencesChanged(PreferencesData newData)
         {
-            using (Font nameListFont = newData.ListFont)
+            Font nameListFont = newData.ListFont; // kept alive: Mono's ListView reads it later
             {
                 nameList.Font = nameListFont;
             }

@@ -33,8 +33,9 @@ namespace monochrome
 
 			// measure
 
-			result = System.Windows.Forms.TextRenderer.MeasureText(c.ToString(), m_font, new Size(Int32.MaxValue, Int32.MaxValue),
-											TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
+			// between two '#': Mono measures a lone character without its advance (a space as nothing)
+			result = __MeasureText("#" + c + "#", m_font);
+			result.Width -= __MeasureText("##", m_font).Width - m_padding;
 			
 			this.m_sizes.Add(c, result);
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace monochrome
@@ -16,6 +17,11 @@ namespace monochrome
 			Application.SetCompatibleTextRenderingDefault(false);
 
 			MainWindow mainWindow = new MainWindow();
+			// the connections' async code resumes on the GUI thread; Mono does not install this context before Application.Run
+			if (!(SynchronizationContext.Current is WindowsFormsSynchronizationContext))
+			{
+				SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+			}
 			foreach (KeyValuePair<string, ServerParams> entry in ServerConfigManager.AutoConnectSorted)
 			{
 				new ServerWindow(mainWindow, entry.Value, entry.Key);

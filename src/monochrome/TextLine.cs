@@ -58,9 +58,12 @@ namespace monochrome
                 // determine this particular string's size
                 Size spec = calc.WidthOfStringPadded(elem.Text);
                 // and make a display rectangle from it
-                var bounds = new Rectangle(curX, Y, int.MaxValue, spec.Height);
+                var bounds = new Rectangle(curX, Y, short.MaxValue, spec.Height); // Mono draws nothing at int.MaxValue
                 // resolve element color (for example, timestamps must not be affected by this)
                 var color = elem.ResolveColor(colorResolver);
+                if (color.Background.A != 0) // Mono's TextRenderer does not fill the background
+                    using (var brush = new SolidBrush(color.Background))
+                        target.FillRectangle(brush, curX, Y, Math.Max(0, spec.Width - calc.Padding), spec.Height);
                 // draw the text (use calc.Font instead of style.Font as it might have
                 // changed due to the fallback stuff)
                 TextRenderer.DrawText(target, elem.Text, calc.Font, 
