@@ -248,6 +248,7 @@ namespace monochrome
         public bool TryInitiateResume(DCCDescription desc)
         {
             if(!m_delegate.CanAcceptResume) { return false; }
+            m_desc = desc; // the ACCEPT names the port of this new offer
             InitiateResume(desc, this.Progress + this.m_resumeOffset);
             return true;
         }

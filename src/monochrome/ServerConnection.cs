@@ -3316,6 +3316,7 @@ namespace monochrome
             {
                 // SASL failed, let fallback mechanisms
                 // take effect in ::Run
+                addCommand (new IRCCommand ("CAP END"));
             }
         }
 

@@ -356,6 +356,7 @@ namespace monochrome
 			// 
 			this.ClientSize = new System.Drawing.Size(752, 476);
 			this.Controls.Add(this.menuStrip);
+			this.MainMenuStrip = this.menuStrip;
 			this.Controls.Add(this.splitContainer1);
 			this.Font = new System.Drawing.Font("Courier New", 8.25F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
 			this.Name = "ServerWindow";

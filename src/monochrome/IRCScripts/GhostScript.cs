@@ -27,6 +27,7 @@ namespace monochrome.IRCScripts
 			{
 				if (!await m_auth.KillGhost(m_victim, m_password))
 					throw new Exception("GHOST command not supported on this IRC network.");
+				m_context.Done();
 			}
 			catch (Exception e)
 			{
