@@ -10,6 +10,7 @@ namespace monochrome
 	{
 		ChannelWindow m_owner;
 		char m_listType;
+		Font m_listFont;
 
 		private System.Windows.Forms.ListView listView;
 		private System.Windows.Forms.ColumnHeader columnMask;
@@ -26,10 +27,8 @@ namespace monochrome
 			this.InitializeComponent();
 			this.Text = ListName(listType) + ": " + owner.ChannelName;
 			PreferencesData prefs = PreferencesManager.Current;
-			using (Font listFont = prefs.ListFont)
-			{
-				this.listView.Font = listFont;
-			}
+			m_listFont = prefs.ListFont;
+			this.listView.Font = m_listFont;
 			prefs.ApplyColors(this.listView);
 		}
 
@@ -131,6 +130,10 @@ namespace monochrome
 				m_owner.ListWindowClosed(this);
 			}
 			base.Dispose(disposing);
+			if (disposing)
+			{
+				m_listFont.Dispose();
+			}
 		}
 
 		#region Windows Form Designer generated code
