@@ -102,6 +102,12 @@ namespace monochrome
             if (g_awayMessage != message)
             {
                 g_awayMessage = message;
+
+                // A new reason while away leaves IsAway unchanged: send it here
+                if (g_isAway && message != null)
+                    foreach (var conn in g_connections)
+                        conn.applyAway ();
+
                 IsAway = message != null;
             }
         }
