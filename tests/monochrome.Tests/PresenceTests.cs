@@ -37,6 +37,12 @@ namespace monochrome.Tests
 			return cw;
 		}
 
+		// the colour of a nick in the channel window's name list
+		static Color NickColor(ChannelWindow cw, string nick)
+		{
+			return App.Ui(() => App.AllControls(cw).OfType<ListView>().First().Items.Cast<ListViewItem>().First(i => i.Text == nick).ForeColor);
+		}
+
 		// restores the preferences (ignore lists) a test changed
 		static void WithPrefs(Action body)
 		{
@@ -76,6 +82,26 @@ namespace monochrome.Tests
 		}
 
 		[Fact]
+		public void NickChangeOntoOpenQueryKeepsBothWindows()
+		{
+			string chan = "#" + App.Nick("c"), taken = App.Nick("nt");
+			using (var other = new RawClient(App.Nick("nc")))
+				Session("nq", (server, nick) =>
+				{
+					ChannelWindow cw = Join(server, chan, other);
+					App.Type(server, "/query " + other.Nick);
+					UserWindow oldQuery = App.Window<UserWindow>(server, other.Nick);
+					App.Type(server, "/query " + taken);
+					UserWindow newQuery = App.Window<UserWindow>(server, taken);
+					other.Send("NICK " + taken);
+					other.Send("PRIVMSG " + nick + " :via new nick");
+					App.WaitForLine(newQuery, "<" + taken + "> via new nick");
+					Assert.Equal(other.Nick, App.Ui(() => oldQuery.Context));
+					Assert.Equal(0, Count(oldQuery, "via new nick"));
+				});
+		}
+
+		[Fact]
 		public void NickWithoutNameIsRefusedAndKeepsOwnNick()
 		{
 			Session("nz", (server, nick) =>
@@ -91,19 +117,24 @@ namespace monochrome.Tests
 		[Fact]
 		public void AwayAndBackReachServer()
 		{
+			string chan = "#" + App.Nick("c");
 			using (var other = new RawClient(App.Nick("ao")))
 				Session("aw", (server, nick) =>
 				{
 					try
 					{
+						ChannelWindow cw = Join(server, chan);
+						App.WaitUntil(() => App.AllControls(cw).OfType<ListView>().First().Items.Count == 1, "own nick listed");
 						App.Type(server, "/away gone fishing");
 						App.WaitForLine(server, "marked as being away");
+						Assert.Equal(SystemColors.GrayText, NickColor(cw, nick));
 						Assert.Contains("[away]", App.Ui(() => App.Main.Text));
 						other.Send("WHOIS " + nick);
 						other.Expect(" 301 ", nick, ":gone fishing");
 
 						App.Type(server, "/away");
 						App.WaitForLine(server, "no longer marked as being away");
+						Assert.NotEqual(SystemColors.GrayText, NickColor(cw, nick));
 						Assert.DoesNotContain("[away]", App.Ui(() => App.Main.Text));
 						other.Send("WHOIS " + nick);
 						Assert.Contains(" 318 ", other.ExpectWhere(l => l.Contains(" 301 ") || l.Contains(" 318 "), "301 or 318"));
@@ -123,6 +154,7 @@ namespace monochrome.Tests
 						App.Type(server, "/away first reason");
 						App.WaitForLine(server, "marked as being away");
 						App.Type(server, "/away second reason");
+						App.WaitUntil(() => Count(server, "marked as being away") == 2, "the second 306");
 						other.Send("WHOIS " + nick);
 						other.Expect(" 301 ", nick, ":second reason");
 					}
@@ -235,6 +267,31 @@ namespace monochrome.Tests
 		}
 
 		[Fact]
+		public void HalfIgnoredChannelMatchesOnlyItsNetwork()
+		{
+			string chan = "#" + App.Nick("c");
+			using (var other = new RawClient(App.Nick("hc")))
+				WithPrefs(() => Session("hn", (server, nick) =>
+				{
+					ChannelWindow cw = Join(server, chan, other);
+					App.Type(cw, "/halfignore " + chan + "@elsewhere");
+					App.WaitForLine(cw, chan + "@elsewhere halfignored.");
+					other.Send("PRIVMSG " + chan + " :" + nick + ": other network");
+					App.WaitForLine(cw, nick + ": other network");
+					TriggerLog log = App.Children.OfType<TriggerLog>().Single();
+					App.WaitForLine(log, nick + ": other network");
+
+					App.Type(cw, "/halfignore " + chan.ToUpperInvariant() + "@net-*");
+					other.Send("PRIVMSG " + chan + " :" + nick + ": this network");
+					App.WaitForLine(cw, nick + ": this network");
+					App.Type(cw, "/unhalfignore " + chan.ToUpperInvariant() + "@net-*");
+					other.Send("PRIVMSG " + chan + " :" + nick + ": after");
+					App.WaitForLine(log, nick + ": after");
+					Assert.Equal(0, Count(log, "this network"));
+				}));
+		}
+
+		[Fact]
 		public void WhoWhoisWhowasPrintReplies()
 		{
 			string chan = "#" + App.Nick("c");
@@ -248,8 +305,7 @@ namespace monochrome.Tests
 					App.WaitForLine(server, "Users on " + chan + ":");
 					App.WaitForLine(server, other.Nick, " : ", " : raw test client");
 					App.WaitForLine(server, "End of user list.");
-					ListViewItem item = App.Ui(() => App.AllControls(cw).OfType<ListView>().First().Items.Cast<ListViewItem>().First(i => i.Text == other.Nick));
-					Assert.Equal(SystemColors.GrayText, App.Ui(() => item.ForeColor));
+					Assert.Equal(SystemColors.GrayText, NickColor(cw, other.Nick));
 
 					App.Type(server, "/whois " + other.Nick);
 					App.WaitForLine(server, other.Nick + " is ", "@", " : raw test client");
@@ -264,6 +320,8 @@ namespace monochrome.Tests
 					App.Type(server, "/whowas " + gone);
 					App.WaitForLine(server, gone + " was ", "@", " : raw test client");
 
+					App.Type(server, "/whois " + gone);
+					App.WaitForLine(server, gone, "No such nick");
 					App.Type(server, "/whois a b c");
 					App.WaitForLine(server, "Usage: /WHOIS [server] nick");
 				});
