@@ -89,6 +89,8 @@ namespace monochrome.Tests
 			Assert.Equal("NOTICE bob :\x01VERSION mono 1\x01", Commands.CTCPReply("bob", "VERSION mono 1").MakeString());
 			Assert.Equal("\x01" + "ACTION waves\x01", CTCP.Enclose("ACTION waves"));
 
+			// our own DCC host goes out as Formatting.formatDCCIP gives it and is read back by ParseDCCHost
+			Assert.Equal("3232235778", IRCUtils.Formatting.formatDCCIP("192.168.1.2"));
 			Assert.Equal("192.168.1.2", CTCP.ParseDCCHost("3232235778"));
 			Assert.Equal("127.0.0.1", CTCP.ParseDCCHost("2130706433"));
 			Assert.Equal("4294967296", CTCP.ParseDCCHost("4294967296"));
@@ -163,7 +165,7 @@ namespace monochrome.Tests
 			Assert.Equal(3, Misc.ScanSpace("a   b", 1));
 			Assert.Equal(0, Misc.ScanWord("abc", 3));
 			Assert.Equal(new[] { "DCC", "SEND", "my file.txt", "3232235778", "5000", "12345" },
-				Misc.SplitWordWithQuotes("DCC SEND \"my file.txt\"  3232235778 5000 12345"));
+				Misc.SplitWordWithQuotes("DCC SEND " + Commands.EncloseFilename("my file.txt") + "  3232235778 5000 12345"));
 			Assert.Equal(new[] { "RESUME", "a b" }, Misc.SplitWordWithQuotes("RESUME \"a b"));
 
 			Assert.True(Misc.WildCardTest("*.TXT", "notes.txt"));
@@ -231,7 +233,9 @@ namespace monochrome.Tests
 
 					st.SetNameList(new[] { "@" + me, "+bob", "@+carol", "dave" });
 					step("names");
-					mode("+tIk-o *!*@x key ME");
+					st.ChannelMode = "+nlk 5 old";
+					step("324");
+					mode("+tIk-o-l *!*@x key ME");
 					step("deop");
 					mode("+o-v+v dave bob carol");
 					step("voice");
@@ -245,11 +249,12 @@ namespace monochrome.Tests
 				});
 				Assert.Equal(new[] {
 					"names: @,+,@+,, op=True topic=True mode= [UserNicks,HaveOp,CanSetTopic]",
-					"deop: ,+,@+,, op=False topic=False mode=+tk key [me=,ChannelMode,HaveOp,CanSetTopic]",
-					"voice: ,,@+,@, op=False topic=False mode=+tk key [dave=@,bob=]",
-					"nick: ,,@+,,@ op=False topic=False mode=+tk key []",
-					"untopic: ,,@+,,@ op=False topic=True mode=+kl key 5 [ChannelMode,CanSetTopic]",
-					"part: ,,@+,,@ op=False topic=False mode=+kl key 5 [CanSetTopic]",
+					"324: @,+,@+,, op=True topic=True mode=+nlk 5 old [ChannelMode]",
+					"deop: ,+,@+,, op=False topic=False mode=+ntk key [me=,ChannelMode,HaveOp,CanSetTopic]",
+					"voice: ,,@+,@, op=False topic=False mode=+ntk key [dave=@,bob=]",
+					"nick: ,,@+,,@ op=False topic=False mode=+ntk key []",
+					"untopic: ,,@+,,@ op=False topic=True mode=+nkl key 5 [ChannelMode,CanSetTopic]",
+					"part: ,,@+,,@ op=False topic=False mode=+nkl key 5 [CanSetTopic]",
 				}, steps);
 			}
 			finally
@@ -287,6 +292,10 @@ namespace monochrome.Tests
 			p.extraStartupCommands = "/MSG NickServ IDENTIFY pw\r\nwait 500";
 			try
 			{
+				// stored twice, as when a preset is edited: the second store replaces the first
+				ServerParams first = App.Params("old");
+				first.autoConnect = true;
+				App.Ui(() => mgr.GetMethod("StoreServerParamsByName").Invoke(null, new object[] { name, first }));
 				App.Ui(() => mgr.GetMethod("StoreServerParamsByName").Invoke(null, new object[] { name, p }));
 				// as the next start reads it: the saved file, then the autoconnect list of Program.Main
 				var back = App.Ui(() =>
