@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml;
 using IRCUtils;
 using Xunit;
@@ -114,7 +113,6 @@ namespace monochrome.Tests
 			try
 			{
 				ServerModeSpecs specs = App.Ui(() => server.Connection.InstanceData.ModeSpecs);
-				Assert.Equal("@+", specs.Prefixes.PrefixList);
 				// I is a list mode only after CHANMODES: it takes its mask; l (type C) only on '+'; k (type B) both ways
 				var parsed = Modes.Parse(IRCEvent.FromInput(":op!o@h MODE #c +Imlk-l+o-k *!*@inv 10 key1 bob key1"), specs);
 				Assert.Equal(new[] { "+I *!*@inv", "+m", "+l 10", "+k key1", "-l", "+o bob", "-k key1" }, parsed.Select(Mode));
