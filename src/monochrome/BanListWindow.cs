@@ -26,7 +26,7 @@ namespace monochrome
 			this.InitializeComponent();
 			this.Text = ListName(listType) + ": " + owner.ChannelName;
 			PreferencesData prefs = PreferencesManager.Current;
-			using (Font listFont = prefs.ListFont)
+			Font listFont = prefs.ListFont; // kept alive: Mono's ListView reads it later
 			{
 				this.listView.Font = listFont;
 			}
