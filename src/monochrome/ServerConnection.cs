@@ -1368,7 +1368,7 @@ namespace monochrome
                     }
                     else if (action == "/^MODE")
                     {
-                        runStandardCommandImmediate (action, param);
+                        runStandardCommandImmediate ("/MODE", param);
                     }
                     else if (action == "/RECONNECT")
                     {
