@@ -384,5 +384,108 @@ namespace monochrome.Tests
 				});
 			}
 		}
+
+		// Rule (ChannelStatus.HaveOp / CanSetTopic): on a +t channel the op commands and the topic box wait for our +o;
+		// Enter in the topic box sends TOPIC, Esc reverts it
+		[Fact]
+		public void OwnOp_EnablesOpCommandsAndTopicBox()
+		{
+			string chan = Chan();
+			using (RawClient op = Member(chan))
+			{
+				WithProgram((s, me) =>
+				{
+					ChannelWindow w = Join(s, chan, me);
+					App.WaitUntil(() => w.Text == chan + " (+nt)", "the modes");
+					TextBox box = App.Ui(() => F<TextBox>(w, "topicBox"));
+					ToolStripMenuItem voice = App.Ui(() => F<ToolStripMenuItem>(w, "voiceToolStripMenuItem"));
+					Assert.True(App.Ui(() => box.ReadOnly && !voice.Enabled));
+
+					op.Send("MODE " + chan + " +o " + me);
+					App.WaitUntil(() => !box.ReadOnly && voice.Enabled, "op commands and an editable topic box");
+					App.Ui(() => box.Text = "typed topic");
+					Press(box, '\r');
+					op.Expect(me, "TOPIC " + chan, "typed topic");
+					App.WaitForLine(w, me, "changes topic to: typed topic");
+					App.Ui(() => box.Text = "half typed");
+					Press(box, '\x1b');
+					Assert.Equal("typed topic", TopicBox(w));
+
+					op.Send("MODE " + chan + " -o " + me);
+					App.WaitUntil(() => box.ReadOnly && !voice.Enabled, "op commands and topic box disabled");
+				});
+			}
+		}
+
+		// Rule (Modes.Parse): in one mode string each letter takes its own parameter, +l only when set
+		[Fact]
+		public void ModeString_SeveralParamsUpdateSeveralMembers()
+		{
+			string chan = Chan();
+			using (RawClient op = Member(chan))
+			using (RawClient b = Member(chan))
+			using (RawClient c = Member(chan))
+			{
+				WithProgram((s, me) =>
+				{
+					ChannelWindow w = Join(s, chan, me);
+					App.WaitUntil(() => w.Text == chan + " (+nt)", "the modes");
+					op.Send("MODE " + chan + " +olvk " + b.Nick + " 25 " + c.Nick + " sesame");
+					WaitNames(w, n => n.Contains("@" + b.Nick) && n.Contains("+" + c.Nick), "@b +c");
+					App.WaitUntil(() => w.Text == chan + " (+ntlk 25 sesame)", "+lk in the title");
+
+					op.Send("MODE " + chan + " -o+v-l " + b.Nick + " " + b.Nick);
+					WaitNames(w, n => n.Contains("+" + b.Nick) && n.Contains("+" + c.Nick), "+b +c");
+					App.WaitUntil(() => w.Text == chan + " (+ntk sesame)", "-l in the title");
+				});
+			}
+		}
+
+		// Mistakes and refusals: /KICK or /OP without a nick; /KICK without being an operator shows the server's 482
+		[Fact]
+		public void OpCommands_MistakesAndRefusals()
+		{
+			string chan = Chan();
+			using (RawClient op = Member(chan))
+			{
+				WithProgram((s, me) =>
+				{
+					ChannelWindow w = Join(s, chan, me);
+					App.Type(w, "/kick");
+					App.WaitForLine(w, "Invalid command");
+					App.Type(w, "/op");
+					App.WaitForLine(w, "Usage: /OP [#channel] user [user ..]");
+					App.Type(w, "/kick " + op.Nick + " out");
+					App.WaitForLine(w, "channel op");
+					WaitHas(w, "@" + op.Nick);
+				});
+			}
+		}
+
+		// J08 branches: several channels with keys in one /JOIN; a missing key or invitation shows the server's refusal
+		[Fact]
+		public void Join_KeysSeveralChannelsAndFailures()
+		{
+			string keyed = Chan(), open = Chan(), closed = Chan();
+			using (RawClient op = Member(keyed))
+			{
+				op.Send("MODE " + keyed + " +k sesame");
+				op.Expect("MODE " + keyed, "+k");
+				op.Send("JOIN " + closed);
+				op.Send("MODE " + closed + " +i");
+				op.Expect("MODE " + closed, "+i");
+				WithProgram((s, me) =>
+				{
+					App.Type(s, "/join " + keyed);
+					App.WaitForLine(s, keyed + " Cannot join channel", "key");
+					App.Type(s, "/join " + closed);
+					App.WaitForLine(s, closed + " Cannot join channel", "invite");
+
+					App.Type(s, "/join " + keyed + "," + open + " sesame");
+					WaitHas(App.Window<ChannelWindow>(s, keyed), me);
+					WaitHas(App.Window<ChannelWindow>(s, open), "@" + me);
+				});
+			}
+		}
 	}
 }
