@@ -487,5 +487,80 @@ namespace monochrome.Tests
 				});
 			}
 		}
+
+		// J09/J10 rule: the query window of a member learns when they join or leave, and when we leave the channel
+		[Fact]
+		public void QueryWindow_FollowsChannelPresence()
+		{
+			string chan = Chan();
+			using (var b = new RawClient(App.Nick("b")))
+			{
+				WithProgram((s, me) =>
+				{
+					ChannelWindow w = Join(s, chan, "@" + me);
+					App.Type(s, "/query " + b.Nick);
+					UserWindow q = App.Window<UserWindow>(s, b.Nick);
+					b.Send("JOIN " + chan);
+					App.WaitForLine(q, b.Nick, "is online: joined " + chan);
+					b.Send("PART " + chan);
+					App.WaitForLine(q, b.Nick, "is offline: left " + chan);
+					b.Send("JOIN " + chan);
+					WaitHas(w, b.Nick);
+					App.Type(w, "/part");
+					App.WaitForLine(q, b.Nick, "is offline: last seen on " + chan);
+				});
+			}
+		}
+
+		// Own KICK empties the window as a PART does; a new /JOIN fills the same window again
+		[Fact]
+		public void KickedSelf_EmptiesWindowAndRejoinReusesIt()
+		{
+			string chan = Chan();
+			using (RawClient op = Member(chan))
+			{
+				WithProgram((s, me) =>
+				{
+					ChannelWindow w = Join(s, chan, me);
+					op.Send("KICK " + chan + " " + me + " :out");
+					App.WaitForLine(w, me + " was kicked by " + op.Nick + " (out)");
+					WaitNames(w, n => n.Length == 0, "empty");
+					Assert.Same(w, Join(s, chan, me));
+					WaitHas(w, "@" + op.Nick);
+				});
+			}
+		}
+
+		// J08 rule: the name list sorts by status, then name; a click on the Name column sorts by name, a second click reverses it
+		[Fact]
+		public void NameList_SortsByStatusThenName()
+		{
+			string chan = Chan();
+			using (var z = new RawClient(App.Nick("zo")))
+			using (var v = new RawClient(App.Nick("av")))
+			using (var b = new RawClient(App.Nick("bb")))
+			{
+				z.Send("JOIN " + chan);
+				z.Expect(" 366 ");
+				v.Send("JOIN " + chan);
+				b.Send("JOIN " + chan);
+				z.Send("MODE " + chan + " +v " + v.Nick);
+				z.Expect("MODE " + chan, "+v");
+				WithProgram((s, me) =>
+				{
+					ChannelWindow w = Join(s, chan, me);
+					App.Ui(() => w.SwitchTo());
+					WaitNames(w, n => n.SequenceEqual(new[] { "@" + z.Nick, "+" + v.Nick, b.Nick, me }), "status order");
+					ListView list = App.Ui(() => F<ListView>(w, "nameList"));
+					MethodInfo click = typeof(ListView).GetMethod("OnColumnClick", Any);
+					var byName = new[] { "+" + v.Nick, b.Nick, me, "@" + z.Nick };
+					App.Ui(() => click.Invoke(list, new object[] { new ColumnClickEventArgs(0) }));
+					string[] first = Names(w);
+					Assert.True(first.SequenceEqual(byName) || first.SequenceEqual(byName.Reverse()), string.Join(" ", first));
+					App.Ui(() => click.Invoke(list, new object[] { new ColumnClickEventArgs(0) }));
+					Assert.Equal(first.Reverse(), Names(w));
+				});
+			}
+		}
 	}
 }
