@@ -1374,7 +1374,7 @@ namespace monochrome
                     }
                     else if (action == "/^MODE")
                     {
-                        runStandardCommandImmediate (action, param);
+                        runStandardCommandImmediate ("/MODE", param);
                     }
                     else if (action == "/RECONNECT")
                     {
