@@ -29,6 +29,8 @@ namespace monochrome.Tests
 			return w;
 		}
 
+		static string Name(IRCWindow w) { return App.Ui(() => w.Context); }
+
 		static void Run(Action<ServerWindow, string, RawClient> test)
 		{
 			string nick = App.Nick("msg");
@@ -55,7 +57,7 @@ namespace monochrome.Tests
 			{
 				ChannelWindow chan = SharedChannel(server, other);
 				App.Type(chan, "hello there");
-				other.Expect("PRIVMSG " + chan.Context + " :hello there");
+				other.Expect("PRIVMSG " + Name(chan) + " :hello there");
 				App.WaitForLine(chan, "<@" + nick + "> hello there");
 
 				// a line longer than splitLines (400 bytes by default) goes out in pieces cut at word starts
@@ -63,12 +65,12 @@ namespace monochrome.Tests
 				for (int i = 0; i < 110; ++i)
 					words.Append("wörd" + i.ToString("000") + " ");
 				string text = words.ToString().TrimEnd();
-				int limit = PreferencesManager.Current.splitLines;
+				int limit = App.Ui(() => PreferencesManager.Current.splitLines);
 				Assert.True(Encoding.UTF8.GetByteCount(text) > 2 * limit);
 				App.Type(chan, text);
 				var pieces = new List<string>();
 				while (string.Concat(pieces).Length < text.Length)
-					pieces.Add(Trailing(other.Expect("PRIVMSG " + chan.Context + " :")));
+					pieces.Add(Trailing(other.Expect("PRIVMSG " + Name(chan) + " :")));
 				Assert.Equal(text, string.Concat(pieces));
 				Assert.True(pieces.Count >= 3);
 				Assert.All(pieces, p => Assert.True(Encoding.UTF8.GetByteCount(p) <= limit, p));
@@ -77,7 +79,7 @@ namespace monochrome.Tests
 
 				// "/ " sends the rest literally
 				App.Type(chan, "/ /notacommand here");
-				other.Expect("PRIVMSG " + chan.Context + " :/notacommand here");
+				other.Expect("PRIVMSG " + Name(chan) + " :/notacommand here");
 			});
 		}
 
@@ -87,9 +89,9 @@ namespace monochrome.Tests
 			Run((server, nick, other) =>
 			{
 				ChannelWindow chan = SharedChannel(server, other);
-				other.Send("PRIVMSG " + chan.Context + " :hi channel");
+				other.Send("PRIVMSG " + Name(chan) + " :hi channel");
 				App.WaitForLine(chan, "<" + other.Nick + "> hi channel");
-				other.Send("NOTICE " + chan.Context + " :channel notice");
+				other.Send("NOTICE " + Name(chan) + " :channel notice");
 				App.WaitForLine(chan, "-" + other.Nick + "- channel notice");
 
 				// a private notice while no query is open goes to the server window
@@ -104,10 +106,8 @@ namespace monochrome.Tests
 				other.Send("NOTICE " + nick + " :second notice");
 				App.WaitForLine(query, "-" + other.Nick + "- second notice");
 
-				// server notices show in the server window
-				other.Send("PRIVMSG " + nick + " :sync");
-				App.WaitForLine(query, "sync");
-				Assert.Contains(App.Lines(server), l => l.Contains("*** "));
+				// server notices (here the ident lookup at login) show in the server window
+				App.WaitForLine(server, "*** Could not find your ident");
 				Assert.DoesNotContain(App.Lines(server), l => l.Contains("hi you") || l.Contains("second notice"));
 			});
 		}
@@ -128,8 +128,8 @@ namespace monochrome.Tests
 				App.WaitForLine(query, ">" + other.Nick + "< noticed words");
 
 				ChannelWindow chan = SharedChannel(server, other);
-				App.Type(query, "/msg " + chan.Context + " to the channel");
-				other.Expect("PRIVMSG " + chan.Context + " :to the channel");
+				App.Type(query, "/msg " + Name(chan) + " to the channel");
+				other.Expect("PRIVMSG " + Name(chan) + " :to the channel");
 				App.WaitForLine(chan, "<@" + nick + "> to the channel");
 			});
 		}
@@ -154,7 +154,7 @@ namespace monochrome.Tests
 		[Fact]
 		public void QueryToOfflineUserIsRefused()
 		{
-			Assert.True(PreferencesManager.Current.outgoingMsgSecurity);
+			Assert.True(App.Ui(() => PreferencesManager.Current.outgoingMsgSecurity));
 			Run((server, nick, other) =>
 			{
 				App.Type(server, "/query " + other.Nick);
@@ -186,10 +186,10 @@ namespace monochrome.Tests
 			{
 				ChannelWindow chan = SharedChannel(server, other);
 				App.Type(chan, "/me waves");
-				other.Expect("PRIVMSG " + chan.Context + " :\x01" + "ACTION waves\x01");
+				other.Expect("PRIVMSG " + Name(chan) + " :\x01" + "ACTION waves\x01");
 				App.WaitForLine(chan, "* " + nick + " waves");
 
-				other.Send("PRIVMSG " + chan.Context + " :\x01" + "ACTION dances\x01");
+				other.Send("PRIVMSG " + Name(chan) + " :\x01" + "ACTION dances\x01");
 				App.WaitForLine(chan, "* " + other.Nick + " dances");
 
 				// a private action opens the query
@@ -269,7 +269,7 @@ namespace monochrome.Tests
 				App.Type(server, "/raw PRIVMSG " + other.Nick + " :raw  two  spaces");
 				other.Expect("PRIVMSG " + other.Nick + " :raw  two  spaces");
 				// no local echo: no query window is opened for it
-				Assert.DoesNotContain(App.Children, c => c is UserWindow && ((UserWindow)c).OwningServer == server);
+				Assert.DoesNotContain(App.Children, c => c is UserWindow && App.Ui(() => ((UserWindow)c).OwningServer) == server);
 			});
 		}
 
