@@ -59,6 +59,10 @@ namespace monochrome.Tests
 				App.Type(chan, "hello there");
 				other.Expect("PRIVMSG " + Name(chan) + " :hello there");
 				App.WaitForLine(chan, "<@" + nick + "> hello there");
+				// a pasted block goes out a line at a time
+				App.Type(chan, "line one\r\nline two");
+				other.Expect("PRIVMSG " + Name(chan) + " :line one");
+				other.Expect("PRIVMSG " + Name(chan) + " :line two");
 
 				// a line longer than splitLines (400 bytes by default) goes out in pieces cut at word starts
 				var words = new StringBuilder();
@@ -146,13 +150,23 @@ namespace monochrome.Tests
 				App.Type(query, "in private");
 				other.Expect("PRIVMSG " + other.Nick + " :in private");
 				App.WaitForLine(query, "<" + nick + "> in private");
+
+				// the window follows the nick; a message to an away user shows the away note there
+				string renamed = App.Nick("ren");
+				other.Send("NICK " + renamed);
+				App.WaitUntil(() => query.Context == renamed && query.Text.StartsWith(renamed), "the query to follow the nick");
+				other.Send("AWAY :gone fishing");
+				other.Expect(" 306 ");
+				App.Type(query, "still there?");
+				other.Expect("PRIVMSG " + renamed + " :still there?");
+				App.WaitForLine(query, renamed + " is away: gone fishing");
 			});
 		}
 
 		// outgoingMsgSecurity (on by default): text and /ME to a user seen in no channel are refused and
-		// kept in the box; once the user shares a channel they go out
+		// kept in the box; once the user shares a channel they go out; online/offline notes in the query
 		[Fact]
-		public void QueryToOfflineUserIsRefused()
+		public void QueryToOfflineUserIsRefusedAndPresenceShown()
 		{
 			Assert.True(App.Ui(() => PreferencesManager.Current.outgoingMsgSecurity));
 			Run((server, nick, other) =>
@@ -172,10 +186,13 @@ namespace monochrome.Tests
 				App.Type(query, "/echo local only");
 				App.WaitForLine(query, "local only");
 
-				SharedChannel(server, other);
+				string chan = Name(SharedChannel(server, other));
+				App.WaitForLine(query, "is online: joined " + chan);
 				App.Type(query, "now online");
 				string first = other.ExpectWhere(l => l.Contains(" PRIVMSG " + other.Nick + " :"), "a private message");
 				Assert.EndsWith(":now online", first);
+				other.Send("PART " + chan);
+				App.WaitForLine(query, "is offline: left " + chan);
 			});
 		}
 
