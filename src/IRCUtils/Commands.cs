@@ -192,7 +192,7 @@ namespace IRCUtils
 					star = p++;
 					starText = t;
 				}
-				else if (p < pattern.Length && (pattern[p] == '?' || Fold(pattern[p]) == Fold(text[t])))
+				else if (p < pattern.Length && (pattern[p] == '?' || Nicks.Fold(pattern[p]) == Nicks.Fold(text[t])))
 				{
 					p++;
 					t++;
@@ -213,12 +213,6 @@ namespace IRCUtils
 				p++;
 
 			return p == pattern.Length;
-		}
-
-		// rfc1459 casemapping (as Nicks): A-Z and [ \ ] ^ fold to a-z and { | } ~
-		static char Fold(char c)
-		{
-			return (c >= 'A' && c <= '^') ? (char)(c + 32) : c;
 		}
 	}
 

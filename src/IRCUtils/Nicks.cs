@@ -36,7 +36,7 @@ namespace IRCUtils
 			get { return g_comparer; }
 		}
 
-		private static char Fold(char c)
+		internal static char Fold(char c)
 		{
 			return (c >= 'A' && c <= '^') ? (char)(c + 32) : c;
 		}
@@ -163,38 +163,7 @@ namespace IRCUtils
 				mask = "*!" + mask;
 			else if (!hasHost)
 				mask += "@*";
-			return WildMatch(mask, userString ?? "");
-		}
-
-		private static bool WildMatch(string pattern, string text)
-		{
-			int p = 0, t = 0, starP = -1, starT = 0;
-			while (t < text.Length)
-			{
-				if (p < pattern.Length && pattern[p] == '*')
-				{
-					starP = p++;
-					starT = t;
-				}
-				else if (p < pattern.Length && (pattern[p] == '?' || Fold(pattern[p]) == Fold(text[t])))
-				{
-					p++;
-					t++;
-				}
-				else if (starP >= 0)
-				{
-					// let the last '*' swallow one more character
-					p = starP + 1;
-					t = ++starT;
-				}
-				else
-				{
-					return false;
-				}
-			}
-			while (p < pattern.Length && pattern[p] == '*')
-				p++;
-			return p == pattern.Length;
+			return Misc.WildCardTest(mask, userString ?? "");
 		}
 
 		private static int NextRandom(int max)
