@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -60,26 +62,53 @@ namespace monochrome.Tests
 			});
 		}
 
+		// Runs body with the DCC preferences pointed at a fresh temp folder (changed by change), then
+		// closes the DCC windows and server windows it opened and puts the preferences back.
+		static void Dcc(Func<PreferencesData, string, PreferencesData> change, Action<string, Func<string, ServerWindow>> body)
+		{
+			PreferencesData saved = App.Ui(() => PreferencesManager.Current);
+			string dir = TempDir();
+			var opened = new System.Collections.Generic.List<ServerWindow>();
+			try
+			{
+				App.Ui(() => { PreferencesData p = saved; p.xferDefaultDirectory = dir; p.xferAAUsers = ""; PreferencesManager.Current = change(p, dir); });
+				body(dir, nick => { ServerWindow w = App.Connect(nick); opened.Add(w); return w; });
+			}
+			finally
+			{
+				CloseDccWindows();
+				opened.ForEach(App.Disconnect);
+				App.Ui(() => { PreferencesManager.Current = saved; });
+				Directory.Delete(dir, true);
+			}
+		}
+
+		static string Source(string dir, string name, byte[] data)
+		{
+			string path = Path.Combine(dir, "src", name);
+			Directory.CreateDirectory(Path.GetDirectoryName(path));
+			File.WriteAllBytes(path, data);
+			return path;
+		}
+
+		static byte[] Data(int size)
+		{
+			byte[] data = new byte[size];
+			new Random().NextBytes(data);
+			return data;
+		}
+
 		// J30 + J31: one connection offers a file with /SENDFILE, the other accepts it with the Accept button
 		[Fact]
 		public void SendFileToOtherConnection()
 		{
-			PreferencesData saved = App.Ui(() => PreferencesManager.Current);
-			string dir = TempDir();
-			ServerWindow a = null, b = null;
-			try
+			Dcc((p, dir) => p, (dir, connect) =>
 			{
-				App.Ui(() => { PreferencesData p = saved; p.xferDefaultDirectory = dir; p.xferAAUsers = ""; PreferencesManager.Current = p; });
-				string na = App.Nick("snd"), nb = App.Nick("rcv");
-				a = App.Connect(na);
-				b = App.Connect(nb);
-				byte[] data = new byte[300000];
-				new Random().NextBytes(data);
-				string src = Path.Combine(dir, "src"), name = "data" + nb + ".bin";
-				Directory.CreateDirectory(src);
-				File.WriteAllBytes(Path.Combine(src, name), data);
-
-				SendFile(a, nb, Path.Combine(src, name));
+				string na = App.Nick("snd"), nb = App.Nick("rcv"), name = "data" + nb + ".bin";
+				ServerWindow a = connect(na);
+				connect(nb);
+				byte[] data = Data(300000);
+				SendFile(a, nb, Source(dir, name, data));
 				DCCSendWindow sw = DccWindow<DCCSendWindow>("DCC Send: " + name + " to " + nb);
 				DCCReceiveWindow rw = DccWindow<DCCReceiveWindow>("DCC Receive: " + name + " from " + na);
 				WaitForLabel(rw, "Save to: " + Path.Combine(dir, name));
@@ -87,14 +116,102 @@ namespace monochrome.Tests
 				WaitForLabel(rw, "Transfer complete");
 				WaitForLabel(sw, "Transfer complete");
 				Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, name)));
-			}
-			finally
+			});
+		}
+
+		// J30/J31 resume: a partial file at the target; Resume -> DCC RESUME -> DCC ACCEPT -> only the rest is sent
+		[Fact]
+		public void ResumePartialFile()
+		{
+			Dcc((p, dir) => p, (dir, connect) =>
 			{
-				CloseDccWindows();
-				if (a != null) App.Disconnect(a);
-				if (b != null) App.Disconnect(b);
-				App.Ui(() => { PreferencesManager.Current = saved; });
-				Directory.Delete(dir, true);
+				string na = App.Nick("snd"), nb = App.Nick("rcv"), name = "part" + nb + ".bin";
+				ServerWindow a = connect(na);
+				connect(nb);
+				byte[] data = Data(300000), partial = Enumerable.Repeat((byte)0xEE, 100000).ToArray();
+				File.WriteAllBytes(Path.Combine(dir, name), partial);
+				SendFile(a, nb, Source(dir, name, data));
+				DCCSendWindow sw = DccWindow<DCCSendWindow>("DCC Send: " + name);
+				DCCReceiveWindow rw = DccWindow<DCCReceiveWindow>("DCC Receive: " + name);
+				Press(rw, "Resume");
+				WaitForLabel(rw, "Transfer complete");
+				WaitForLabel(sw, "Transfer complete");
+				// the kept part is not sent again
+				Assert.Equal(partial.Concat(data.Skip(partial.Length)).ToArray(), File.ReadAllBytes(Path.Combine(dir, name)));
+			});
+		}
+
+		// J31 rules: an offer from an auto-accept mask starts at once, a short transfer is reported;
+		// an offer from anyone else waits for Accept, and Cancel leaves no file
+		[Fact]
+		public void ReceiveAutoAcceptAndCancel()
+		{
+			using (var raw = new RawClient(App.Nick("aa")))
+			using (var other = new RawClient(App.Nick("xx")))
+			{
+				Dcc((p, dir) => { p.xferAAUsers = "nobody!*@*\r\n" + raw.Nick + "!*@*"; return p; }, (dir, connect) =>
+				{
+					string nb = App.Nick("rcv");
+					connect(nb);
+					var listener = new TcpListener(IPAddress.Loopback, 0);
+					listener.Start();
+					try
+					{
+						int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+						raw.Send("PRIVMSG " + nb + " :\u0001DCC SEND auto.bin 2130706433 " + port + " 10\u0001");
+						Task<TcpClient> accepted = listener.AcceptTcpClientAsync();
+						Assert.True(accepted.Wait(15000), "auto-accepted offer connects without a click");
+						using (TcpClient c = accepted.Result)
+							c.GetStream().Write(new byte[4], 0, 4);
+						WaitForLabel(DccWindow<DCCReceiveWindow>("auto.bin from " + raw.Nick), "Failure: Transfer aborted on remote side");
+
+						other.Send("PRIVMSG " + nb + " :\u0001DCC SEND ask.bin 2130706433 " + port + " 10\u0001");
+						DCCReceiveWindow rw = DccWindow<DCCReceiveWindow>("ask.bin from " + other.Nick);
+						WaitForLabel(rw, "Pending");
+						Assert.True(App.Ui(() => App.AllControls(rw).OfType<Button>().First(b => b.Text == "Accept").Enabled));
+						Press(rw, "Cancel");
+						App.WaitUntil(() => !App.Children.Contains(rw), "the window to close");
+						Assert.False(listener.Pending());
+						Assert.False(File.Exists(Path.Combine(dir, "ask.bin")));
+					}
+					finally { listener.Stop(); }
+				});
+			}
+		}
+
+		// J30 rules: the offer names our DCC address and a port of xferPortRange, and that port serves
+		// the file; an invalid range is reported
+		[Fact]
+		public void SendHonoursPortRange()
+		{
+			int from = new Random().Next(42000, 60000);
+			using (var raw = new RawClient(App.Nick("get")))
+			{
+				Dcc((p, dir) => { p.xferPortRange = from + "-" + (from + 20); return p; }, (dir, connect) =>
+				{
+					ServerWindow a = connect(App.Nick("snd"));
+					byte[] data = Data(70000);
+					string src = Source(dir, "r.bin", data);
+					SendFile(a, raw.Nick, src);
+					string[] offer = raw.Expect("PRIVMSG " + raw.Nick, "\u0001DCC SEND r.bin ").TrimEnd('\u0001').Split(' ');
+					int port = int.Parse(offer[offer.Length - 2]);
+					Assert.Equal("2130706433", offer[offer.Length - 3]);
+					Assert.InRange(port, from, from + 20);
+					Assert.Equal("70000", offer[offer.Length - 1]);
+					using (var c = new TcpClient("127.0.0.1", port))
+					{
+						byte[] got = new byte[data.Length];
+						for (int n = 0; n < got.Length;)
+							n += c.GetStream().Read(got, n, got.Length - n);
+						c.GetStream().Write(new byte[] { 0, 1, 0x11, 0x70 }, 0, 4);
+						Assert.Equal(data, got);
+					}
+					WaitForLabel(DccWindow<DCCSendWindow>("r.bin to " + raw.Nick), "Transfer complete");
+
+					App.Ui(() => { PreferencesData p = PreferencesManager.Current; p.xferPortRange = "5000-4000"; PreferencesManager.Current = p; });
+					SendFile(a, raw.Nick, src);
+					App.WaitForLine(a, "Could not initiate DCC SEND: Invalid port range: 5000-4000");
+				});
 			}
 		}
 	}
