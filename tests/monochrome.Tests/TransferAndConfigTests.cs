@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using IRCUtils;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -212,6 +214,131 @@ namespace monochrome.Tests
 					SendFile(a, raw.Nick, src);
 					App.WaitForLine(a, "Could not initiate DCC SEND: Invalid port range: 5000-4000");
 				});
+			}
+		}
+
+		static readonly Type s_scm = typeof(ServerWindow).Assembly.GetType("monochrome.ServerConfigManager");
+
+		// a ServerConfigManager call on the UI thread, as the program's preset code makes it
+		static object Scm(string method, params object[] args)
+		{
+			object ret = App.Ui(() =>
+			{
+				try { return s_scm.GetMethod(method).Invoke(null, args); }
+				catch (TargetInvocationException e) { return e.InnerException; }
+			});
+			if (ret is Exception)
+				throw (Exception)ret;
+			return ret;
+		}
+
+		static string[] Mine(object list, params string[] names)
+		{
+			return ((System.Collections.IEnumerable)list).Cast<object>().Select(o => o is string ? (string)o : (string)o.GetType().GetProperty("Key").GetValue(o)).Where(names.Contains).ToArray();
+		}
+
+		// J40: presets stored in the preferences file, read back, default server, auto-connect at start-up, removed
+		[Fact]
+		public void ServerPresets()
+		{
+			string n1 = "zz " + App.Nick("net"), n2 = "aa " + App.Nick("net"), bad = App.Nick("bad"), chan = "#" + App.Nick("c");
+			string nick1 = App.Nick("pre"), nick2 = App.Nick("pre");
+			string oldDefault = (string)Scm("DefaultServer");
+			var opened = new System.Collections.Generic.List<ServerWindow>();
+			using (var raw = new RawClient(App.Nick("obs")))
+			{
+				try
+				{
+					raw.Send("JOIN " + chan);
+					raw.Expect("JOIN", chan);
+					foreach (var n in new[] { new { name = n1, nick = nick1 }, new { name = n2, nick = nick2 } })
+					{
+						ServerParams p = App.Params(n.nick);
+						p.autoConnect = true;
+						p.autoJoinChannelsList = new[] { new ChannelJoinEntry { Name = chan } };
+						Scm("StoreServerParamsByName", n.name, p);
+					}
+					ServerParams invalid = App.Params(bad);
+					invalid.hostName = "";
+					invalid.autoConnect = true;
+					Scm("StoreServerParamsByName", bad, invalid);
+					Scm("SetDefaultServer", n1);
+
+					string file = File.ReadAllText(Path.Combine(PreferencesManager.AppPath, "preferences.xml"));
+					Assert.Contains(System.Xml.XmlConvert.EncodeName(n1), file);
+					Assert.Equal(new[] { n1, n2, bad }, Mine(Scm("ServerNames"), n1, n2, bad));
+					Assert.Equal(n1, Scm("DefaultServer"));
+					ServerParams back = (ServerParams)Scm("GrabServerParamsByName", n1);
+					Assert.Equal(new[] { "127.0.0.1", "6667", nick1, chan }, new[] { back.hostName, back.hostPort.ToString(), string.Join(" ", back.nickList), back.autoJoinChannelsList.Single().Name });
+					Assert.Throws<ArgumentException>(() => Scm("GrabServerParamsByName", bad));
+
+					// Program.Main: a server window for each auto-connect preset, sorted by name; the invalid one is left out
+					var auto = ((System.Collections.IEnumerable)Scm("get_AutoConnectSorted")).Cast<object>().ToList();
+					Assert.Equal(new[] { n2, n1 }, Mine(auto, n1, n2, bad));
+					foreach (object e in auto.Where(e => Mine(new[] { e }, n1, n2).Any()))
+						opened.Add(App.Ui(() => new ServerWindow(App.Main, (ServerParams)e.GetType().GetProperty("Value").GetValue(e), (string)e.GetType().GetProperty("Key").GetValue(e))));
+					raw.Expect(nick2, "JOIN", chan);
+					raw.Expect(nick1, "JOIN", chan);
+
+					Scm("RemovePresets", new System.Collections.Generic.LinkedList<string>(new[] { n1, n2, bad }));
+					Assert.Empty(Mine(Scm("ServerNames"), n1, n2, bad));
+					Assert.Equal("Configuration Entry Not Found", Assert.ThrowsAny<Exception>(() => Scm("GrabServerParamsByName", n1)).Message);
+					Assert.DoesNotContain(System.Xml.XmlConvert.EncodeName(n1), File.ReadAllText(Path.Combine(PreferencesManager.AppPath, "preferences.xml")));
+				}
+				finally
+				{
+					opened.ForEach(App.Disconnect);
+					Scm("RemovePresets", new System.Collections.Generic.LinkedList<string>(new[] { n1, n2, bad }));
+					Scm("SetDefaultServer", oldDefault);
+				}
+			}
+		}
+
+		static readonly FieldInfo s_document = typeof(PreferencesManager).GetField("m_document", BindingFlags.Static | BindingFlags.NonPublic);
+
+		// J41: a preferences file is read at start (the program's real name), /IGNORE writes the file back
+		// and it reads back; a colour change reaches the open windows at once
+		[Fact]
+		public void PreferencesLoadSaveAndLiveApply()
+		{
+			string path = Path.Combine(PreferencesManager.AppPath, "preferences.xml");
+			PreferencesData saved = App.Ui(() => PreferencesManager.Current);
+			object savedDoc = App.Ui(() => s_document.GetValue(null));
+			string nick = App.Nick("prf");
+			ServerWindow a = null;
+			using (var raw = new RawClient(App.Nick("who")))
+			{
+				try
+				{
+					Directory.CreateDirectory(Path.GetDirectoryName(path));
+					File.WriteAllText(path, "<monochrome><Preferences><entry name=\"fullName\" value=\"Real Name " + nick + "\" />" +
+						"<entry name=\"ignore\" value=\"old!*@*\" /></Preferences></monochrome>");
+					App.Ui(() => s_document.SetValue(null, null)); // as at start: the file not read yet
+					a = App.Connect(nick);
+					raw.Send("WHOIS " + nick);
+					raw.Expect(" 311 ", nick, ":Real Name " + nick);
+
+					App.Type(a, "/IGNORE spam!*@*");
+					App.WaitForLine(a, "spam!*@* ignored.");
+					string file = File.ReadAllText(path);
+					Assert.Contains("spam!*@*", file);
+					Assert.Contains("Real Name " + nick, file);
+					App.Ui(() => s_document.SetValue(null, null));
+					Assert.Equal(new[] { "old!*@*", "spam!*@*" }, App.Ui(() => PreferencesManager.Current.getIgnoreList()));
+
+					System.Drawing.Color color = System.Drawing.Color.FromArgb(255, 10, 20, 30);
+					App.Ui(() => { PreferencesData p = PreferencesManager.Current; p.colorBackground = ColorDesc.FromPlatformColor(color); PreferencesManager.Current = p; });
+					Assert.Equal(color.ToArgb(), App.Ui(() => App.AllControls(a).OfType<ChannelView>().First().BackColor.ToArgb()));
+				}
+				finally
+				{
+					if (a != null) App.Disconnect(a);
+					App.Ui(() =>
+					{
+						PreferencesManager.Current = saved;
+						PreferencesManager.SetPreferencesXML((System.Xml.XmlDocument)savedDoc);
+					});
+				}
 			}
 		}
 	}
