@@ -143,40 +143,74 @@ namespace monochrome.Tests
 			});
 		}
 
-		// J31 rules: an offer from an auto-accept mask starts at once, a short transfer is reported;
-		// an offer from anyone else waits for Accept, and Cancel leaves no file
+		// the raw sender's side of a DCC transfer: accepts the receiver, sends the bytes, waits for its ack, closes
+		static void Serve(TcpListener listener, byte[] bytes)
+		{
+			Task<TcpClient> accepted = listener.AcceptTcpClientAsync();
+			Assert.True(accepted.Wait(15000), "the receiver connects");
+			using (TcpClient c = accepted.Result)
+			{
+				c.GetStream().Write(bytes, 0, bytes.Length);
+				for (int n = 0; n < 4;)
+					n += c.GetStream().Read(new byte[4], 0, 4 - n);
+			}
+		}
+
+		static TcpListener Listen(out int port)
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			return listener;
+		}
+
+		// J31 rules: offers from an auto-accept user mask or from someone on an auto-accept channel start at
+		// once; a short transfer is reported and a new offer of the file resumes it (RESUME/ACCEPT on the new
+		// port); anyone else's offer waits for Accept, Cancel leaves no file; a path in the name stays in the folder
 		[Fact]
-		public void ReceiveAutoAcceptAndCancel()
+		public void ReceiveAutoAcceptResumeAndCancel()
 		{
 			using (var raw = new RawClient(App.Nick("aa")))
+			using (var mate = new RawClient(App.Nick("cm")))
 			using (var other = new RawClient(App.Nick("xx")))
 			{
-				Dcc((p, dir) => { p.xferAAUsers = "nobody!*@*\r\n" + raw.Nick + "!*@*"; return p; }, (dir, connect) =>
+				string nb = App.Nick("rcv"), chan = "#" + App.Nick("c");
+				Dcc((p, dir) => { p.xferAAUsers = "nobody!*@*\r\n" + raw.Nick + "!*@*"; p.xferAAChannels = "#nothing\r\n" + chan + "@net-" + nb; return p; }, (dir, connect) =>
 				{
-					string nb = App.Nick("rcv");
-					connect(nb);
-					var listener = new TcpListener(IPAddress.Loopback, 0);
-					listener.Start();
+					ServerWindow b = connect(nb);
+					int port, port2, port3;
+					TcpListener l1 = Listen(out port), l2 = Listen(out port2), l3 = Listen(out port3);
 					try
 					{
-						int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 						raw.Send("PRIVMSG " + nb + " :\u0001DCC SEND auto.bin 2130706433 " + port + " 10\u0001");
-						Task<TcpClient> accepted = listener.AcceptTcpClientAsync();
-						Assert.True(accepted.Wait(15000), "auto-accepted offer connects without a click");
-						using (TcpClient c = accepted.Result)
-							c.GetStream().Write(new byte[4], 0, 4);
+						Serve(l1, new byte[] { 1, 2, 3, 4 });
 						WaitForLabel(DccWindow<DCCReceiveWindow>("auto.bin from " + raw.Nick), "Failure: Transfer aborted on remote side");
+						raw.Send("PRIVMSG " + nb + " :\u0001DCC SEND auto.bin 2130706433 " + port2 + " 10\u0001");
+						raw.Expect("PRIVMSG " + raw.Nick, "DCC RESUME auto.bin " + port2 + " 4\u0001");
+						raw.Send("PRIVMSG " + nb + " :\u0001DCC ACCEPT auto.bin " + port2 + " 4\u0001");
+						Serve(l2, new byte[] { 5, 6, 7, 8, 9, 10 });
+						WaitForLabel(DccWindow<DCCReceiveWindow>("auto.bin from " + raw.Nick), "Transfer complete");
+						Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10 }, File.ReadAllBytes(Path.Combine(dir, "auto.bin")));
 
-						other.Send("PRIVMSG " + nb + " :\u0001DCC SEND ask.bin 2130706433 " + port + " 10\u0001");
-						DCCReceiveWindow rw = DccWindow<DCCReceiveWindow>("ask.bin from " + other.Nick);
+						App.Type(b, "/join " + chan);
+						ChannelWindow cw = App.Window<ChannelWindow>(b, chan);
+						mate.Send("JOIN " + chan);
+						App.WaitForLine(cw, mate.Nick, "has joined");
+						mate.Send("PRIVMSG " + nb + " :\u0001DCC SEND mate.bin 2130706433 " + port3 + " 2\u0001");
+						Serve(l3, new byte[] { 7, 7 });
+						WaitForLabel(DccWindow<DCCReceiveWindow>("mate.bin from " + mate.Nick), "Transfer complete");
+
+						other.Send("PRIVMSG " + nb + " :\u0001DCC SEND \"../ask me.bin\" 2130706433 " + port + " 10\u0001");
+						DCCReceiveWindow rw = DccWindow<DCCReceiveWindow>(".._ask me.bin from " + other.Nick);
+						WaitForLabel(rw, "Save to: " + Path.Combine(dir, ".._ask me.bin"));
 						WaitForLabel(rw, "Pending");
-						Assert.True(App.Ui(() => App.AllControls(rw).OfType<Button>().First(b => b.Text == "Accept").Enabled));
+						Assert.True(App.Ui(() => App.AllControls(rw).OfType<Button>().First(x => x.Text == "Accept").Enabled));
 						Press(rw, "Cancel");
 						App.WaitUntil(() => !App.Children.Contains(rw), "the window to close");
-						Assert.False(listener.Pending());
-						Assert.False(File.Exists(Path.Combine(dir, "ask.bin")));
+						Assert.False(l1.Pending());
+						Assert.False(File.Exists(Path.Combine(dir, ".._ask me.bin")));
 					}
-					finally { listener.Stop(); }
+					finally { l1.Stop(); l2.Stop(); l3.Stop(); }
 				});
 			}
 		}
@@ -277,8 +311,8 @@ namespace monochrome.Tests
 					Assert.Equal(new[] { n2, n1 }, Mine(auto, n1, n2, bad));
 					foreach (object e in auto.Where(e => Mine(new[] { e }, n1, n2).Any()))
 						opened.Add(App.Ui(() => new ServerWindow(App.Main, (ServerParams)e.GetType().GetProperty("Value").GetValue(e), (string)e.GetType().GetProperty("Key").GetValue(e))));
-					raw.Expect(nick2, "JOIN", chan);
-					raw.Expect(nick1, "JOIN", chan);
+					string[] joined = new[] { 1, 2 }.Select(i => raw.ExpectWhere(l => l.Contains(" JOIN ") && (l.StartsWith(":" + nick1) || l.StartsWith(":" + nick2)), "the presets' JOIN").Split('!')[0].Substring(1)).ToArray();
+					Assert.Equal(new[] { nick1, nick2 }.OrderBy(n => n), joined.OrderBy(n => n));
 
 					Scm("RemovePresets", new System.Collections.Generic.LinkedList<string>(new[] { n1, n2, bad }));
 					Assert.Empty(Mine(Scm("ServerNames"), n1, n2, bad));
