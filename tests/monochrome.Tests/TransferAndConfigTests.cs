@@ -215,17 +215,18 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J30 rules: the offer names our DCC address and a port of xferPortRange, and that port serves
-		// the file; an invalid range is reported
+		// J30 rules: the offer names our DCC address and a port of xferPortRange; a RESUME past the end is
+		// refused, a valid one is accepted and the port serves the rest of the file; an invalid range is reported
 		[Fact]
-		public void SendHonoursPortRange()
+		public void SendPortRangeAndResumeRequests()
 		{
 			int from = new Random().Next(42000, 60000);
 			using (var raw = new RawClient(App.Nick("get")))
 			{
 				Dcc((p, dir) => { p.xferPortRange = from + "-" + (from + 20); return p; }, (dir, connect) =>
 				{
-					ServerWindow a = connect(App.Nick("snd"));
+					string nick = App.Nick("snd");
+					ServerWindow a = connect(nick);
 					byte[] data = Data(70000);
 					string src = Source(dir, "r.bin", data);
 					SendFile(a, raw.Nick, src);
@@ -234,13 +235,16 @@ namespace monochrome.Tests
 					Assert.Equal("2130706433", offer[offer.Length - 3]);
 					Assert.InRange(port, from, from + 20);
 					Assert.Equal("70000", offer[offer.Length - 1]);
+					raw.Send("PRIVMSG " + nick + " :\u0001DCC RESUME r.bin " + port + " 70001\u0001");
+					raw.Send("PRIVMSG " + nick + " :\u0001DCC RESUME r.bin " + port + " 30000\u0001");
+					Assert.EndsWith("DCC ACCEPT r.bin " + port + " 30000\u0001", raw.Expect("DCC ACCEPT"));
 					using (var c = new TcpClient("127.0.0.1", port))
 					{
-						byte[] got = new byte[data.Length];
+						byte[] got = new byte[40000];
 						for (int n = 0; n < got.Length;)
 							n += c.GetStream().Read(got, n, got.Length - n);
 						c.GetStream().Write(new byte[] { 0, 1, 0x11, 0x70 }, 0, 4);
-						Assert.Equal(data, got);
+						Assert.Equal(data.Skip(30000), got);
 					}
 					WaitForLabel(DccWindow<DCCSendWindow>("r.bin to " + raw.Nick), "Transfer complete");
 
