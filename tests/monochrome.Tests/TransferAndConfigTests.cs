@@ -2,11 +2,11 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using IRCUtils;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using IRCUtils;
 using Xunit;
 
 namespace monochrome.Tests
