@@ -189,10 +189,10 @@ namespace monochrome.Tests
 			try
 			{
 				App.WaitForLine(server, "SASL authentication failed");
+				// the failed SASL waits out its 20 s reply timeout for 900 before it sends CAP END
+				App.WaitUntil(() => App.Lines(server).Any(l => l.Contains("Welcome to the TestNet")), "registration", 40000);
 				using (var obs = new RawClient(App.Nick("obs")))
-				{
-					obs.ExpectWhere(l => { if (l.Contains(" 311 ")) return true; Thread.Sleep(500); obs.Send("WHOIS " + acct); return false; }, "311", 40000);
-				}
+					Whois(obs, acct, "311");
 			}
 			finally { App.Disconnect(server); }
 		}
