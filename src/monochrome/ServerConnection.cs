@@ -1687,7 +1687,7 @@ namespace monochrome
                 if (!await commandQueueReady.WaitAsync (timeout, AbortToken))
                     return null;
             }
-            catch (OperationCanceledException)
+            catch (Exception) when (IsClosing) // also the semaphore disposed under a pending wait
             {
                 return null;
             }
