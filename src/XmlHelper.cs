@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Xml;
 
 // Helper methods which make it easier to save abstract data structures (structs) to XML.
@@ -39,7 +40,7 @@ internal class XmlHelper
 
 	public static void WipeStruct (XmlNode node)
 	{
-		foreach (XmlNode n in node.SelectNodes ("entry"))
+		foreach (XmlNode n in node.SelectNodes ("entry").Cast<XmlNode> ().ToArray ())
 		{
 			node.RemoveChild (n);
 		}

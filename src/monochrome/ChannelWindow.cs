@@ -385,7 +385,7 @@ namespace monochrome
             item.Tag = data;
 
             nameList.Items.Add(item);
-            m_nickMap.Remove(name);
+            removeNick(name);
             m_nickMap.Add(name, item);
         }
 

@@ -106,7 +106,7 @@ namespace monochrome
         public double Red;
         public double Green;
         public double Blue;
-        public bool IsDark { get { return Red + Green + Blue < 0.5; } }
+        public bool IsDark { get { return (Red + Green + Blue) / 3.0 < 0.5; } }
 
         static public RGB Gray(double v)
         {

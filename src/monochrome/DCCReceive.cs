@@ -116,6 +116,7 @@ namespace monochrome
         {
             Running = true;
             SpeedEstimator.Reset();
+            Progress = 0;
             m_delegate.StatusText = "Connecting to: " + this.Description.Host + " : " + this.Description.Port;
             ulong resumeOffset = m_resumeOffset;
             CancellationTokenSource aborter = m_abort;
@@ -168,6 +169,7 @@ namespace monochrome
             ulong resumeOffset = _resumeOffset;
 
             using (var socket = new NetStream())
+            using (aborter.Register(socket.Close)) // an abort ends a pending read or write
             {
                 await socket.Open(new NetStreamArg() { remoteHost = desc.Host, remotePort = desc.Port }, CancellationToken.None);
 

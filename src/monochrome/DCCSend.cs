@@ -144,6 +144,7 @@ namespace monochrome
         private async Task<ulong> Worker(NetUtils.PortUsage port, IPAddress listenAddress, CancellationToken aborter)
         {
             using (var stream = new NetStream())
+            using (aborter.Register(stream.Close)) // an abort ends a pending read or write
             {
                 using (port)
                 {
@@ -260,6 +261,7 @@ namespace monochrome
             {
                 m_abort = new CancellationTokenSource();
                 SpeedEstimator.Reset();
+                Progress = 0;
                 port = new NetUtils.PortUsage(NetUtils.PortRange.ParseString(PreferencesManager.Current.xferPortRange));
                 m_description.Port = port.Port;
                 string ipString = m_connection.DCCIPString;

@@ -55,6 +55,7 @@ namespace monochrome {
             try {
                 System.Text.Encoding enc = System.Text.Encoding.ASCII;
                 using (TcpClient client = (TcpClient)_client) {
+                    client.ReceiveTimeout = 60000;
                     using (System.IO.Stream s = client.GetStream()) {
                         using (System.IO.TextReader reader = new System.IO.StreamReader(s, enc)) {
                             using (System.IO.TextWriter writer = new System.IO.StreamWriter(s, enc)) {
@@ -94,6 +95,7 @@ namespace monochrome {
                 }
             } catch (Exception e) {
                 Debug.WriteLine("Ident listener failure: " + e.Message);
+                RequestShutdown();
             }
             Debug.WriteLine("Ident listener shut down.");
         }

@@ -113,6 +113,10 @@ namespace monochrome
             // decrementable num read
             int decrement = numRead;
 
+            // complete lines left in the buffer by an earlier call come first
+            if (recvBufferUsed > 0)
+                ProcessIncoming(recv, token, ref decrement);
+
             while (decrement != 0)
             {
                 token.ThrowIfCancellationRequested();

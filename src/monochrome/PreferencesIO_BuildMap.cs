@@ -42,7 +42,7 @@ namespace monochrome
                     !v2.m_content.TryGetValue(key, out v2value))
                     return false;
 
-                if (!v1value.Equals(v2value))
+                if (!object.Equals(v1value, v2value))
                     return false;
             }
             return true;

@@ -113,6 +113,7 @@ namespace monochrome
             {
                 Debug.WriteLine("Could not load preferences: " + ex.Message);
                 doc = new XmlDocument();
+                try { File.Copy(path, path + ".bak", true); } catch { } // the next save writes over the file
             }
             if (doc.DocumentElement == null)
                 doc.AppendChild(doc.CreateElement(m_rootName));

@@ -73,6 +73,7 @@ namespace monochrome
                 catch (Exception ex)
                 { 
                     Debug.WriteLine(ex.Message);
+                    throw;
                 }
             }
         }

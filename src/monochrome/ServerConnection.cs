@@ -2430,7 +2430,7 @@ namespace monochrome
                 onChannelActivity (context, sourceNick);
                 if (!CurEvent.Bounced)
                 {
-                    isHighlight = IsTrigger (content) && !testHalfIgnore (source);
+                    isHighlight = IsTrigger (content) && !testHalfIgnore (context);
                 }
             }
 
@@ -3280,6 +3280,10 @@ namespace monochrome
                             {
                                 handleSASL();
                             }
+                        }
+                        else if (eventData.Data[1] == "NAK")
+                        {
+                            addCommand (new IRCCommand ("CAP END"));
                         }
                     }
                 }

@@ -674,7 +674,7 @@ namespace monochrome
                                     padd = 7;
                                 }
                             }
-                            catch (FormatException)
+                            catch (Exception e) when (e is FormatException || e is ArgumentException)
                             {
                                 // malformed formatting, forget it
                             }

@@ -8,7 +8,7 @@ namespace monochrome {
             string s = "";
             for (int i = 0; i < str.Length; i++) {
                 s += "\x0003";
-                s += ((i % 12) + 2).ToString();
+                s += ((i % 12) + 2).ToString("00");
                 s += str[i];
             }
 
@@ -41,7 +41,7 @@ namespace monochrome {
 
             i = 0;
             while (i + 1 < array.Length) {
-                if (array[i] == '\n' && array[i + 1] == '\r') {
+                if ((array[i] == '\n' && array[i + 1] == '\r') || (char.IsLowSurrogate(array[i]) && char.IsHighSurrogate(array[i + 1]))) {
                     swapItems(ref array[i], ref array[i + 1]);
                     i += 2;
                     continue;

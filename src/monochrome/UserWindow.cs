@@ -86,6 +86,7 @@ namespace monochrome
 
 		private bool editBox_OnInput(string[] content)
 		{
+			int done = 0;
 			foreach (string s in content)
 			{
 				string command = IRCUtils.Misc.ProcessOutgoing(s);
@@ -93,9 +94,13 @@ namespace monochrome
 				bool toUser = !command.StartsWith("/") || command.StartsWith("/ME ", StringComparison.OrdinalIgnoreCase);
 				if (toUser && !this.Connection.allowInput(this.Context, this))
 				{
+					// the lines that already ran are not kept, so they don't run again
+					if (done > 0)
+						this.editBox.Text = string.Join(Environment.NewLine, content, done, content.Length - done);
 					return false;
 				}
 				this.Connection.runContextCommandAliasable(this.Context, command, this);
+				done++;
 			}
 			return true;
 		}

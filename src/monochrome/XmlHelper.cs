@@ -21,7 +21,7 @@ namespace monochrome {
                 if (entry.Name == "entry") {
                     if (entry.Attributes?.GetNamedItem("name") is XmlAttribute nameAttr) {
                         if (entry.Attributes?.GetNamedItem("value") is XmlAttribute inValAttr) {
-                            output.Add(nameAttr.Value, inValAttr.Value);
+                            output.Add(XmlConvert.DecodeName(nameAttr.Value), inValAttr.Value);
                         }
                     }
                 }

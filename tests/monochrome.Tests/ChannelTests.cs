@@ -143,6 +143,10 @@ namespace monochrome.Tests
 					b.Send("JOIN " + chan);
 					App.WaitForLine(w, b.Nick, "has joined");
 					WaitHas(w, b.Nick);
+					// a JOIN for a nick already listed (as the server's line reaches the connection) keeps one row
+					s.Connection.GetType().GetMethod("processReceivedEvent_inThread", Any).Invoke(s.Connection, new object[] { ":" + b.Nick + "!u@h JOIN " + chan });
+					App.WaitUntil(() => App.Lines(w).Count(l => l.Contains(b.Nick) && l.Contains("has joined")) == 2, "the second join");
+					Assert.Single(Names(w), n => n == b.Nick);
 
 					op.Send("MODE " + chan + " +v " + b.Nick);
 					App.WaitForLine(w, op.Nick + " sets mode: +v " + b.Nick);

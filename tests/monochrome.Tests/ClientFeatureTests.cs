@@ -163,6 +163,12 @@ namespace monochrome.Tests
 						Assert.False(Highlighted(s.Chan, text), text);
 						Assert.DoesNotContain(App.Lines(TriggerLogWindow()), l => l.Contains(s.Ch) && l.EndsWith(text));
 					}
+					// nor is a trigger in a channel of the halfIgnore list
+					p.halfIgnore = s.Ch;
+					SetPrefs(p);
+					s.Say(s.Raw, "Kiwi half-ignored");
+					App.WaitForLine(s.Chan, "> Kiwi half-ignored");
+					Assert.False(Highlighted(s.Chan, "Kiwi half-ignored"));
 				}
 			}
 			finally { SetPrefs(saved); }
@@ -384,6 +390,11 @@ namespace monochrome.Tests
 				Assert.False(elems.Single(e => e.Text == " text").Style.Type == TextStyleType.CustomColor);
 				App.Ui(() => App.Main.SwitchToChild(s.Chan));
 				Assert.True(RedPixelShown(s.Chan), "no red pixel drawn");
+				// a malformed RGB colour is shown as text; /LGBT colours keep a digit of the text
+				s.Say(s.Raw, "\u0004-10000 after minus");
+				App.WaitForLine(s.Chan, "> -10000 after minus");
+				App.Type(s.Chan, "/LGBT a1");
+				s.Raw.Expect("PRIVMSG " + s.Ch + " :\u000302a\u000303" + "1");
 			}
 		}
 

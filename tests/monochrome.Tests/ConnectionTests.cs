@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using IRCUtils;
@@ -189,12 +192,40 @@ namespace monochrome.Tests
 			try
 			{
 				App.WaitForLine(server, "SASL authentication failed");
-				// the failed SASL waits out its 20 s reply timeout for 900 before it sends CAP END
+				// the failed SASL (904) sends CAP END
 				App.WaitUntil(() => App.Lines(server).Any(l => l.Contains("Welcome to the TestNet")), "registration", 40000);
 				using (var obs = new RawClient(App.Nick("obs")))
 					Whois(obs, acct, "311");
 			}
 			finally { App.Disconnect(server); }
+		}
+
+		// a server (here the test's) that refuses the sasl capability gets CAP END at once
+		[Fact]
+		public void SaslRefusedByTheServerEndsCapNegotiation()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			ServerParams p = App.Params(App.Nick("nak"));
+			p.hostPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+			p.useSASL = true;
+			p.nickAccount = "acc";
+			p.nickPassword = Pw;
+			ServerWindow server = App.Connect(p, false);
+			try
+			{
+				using (TcpClient c = listener.AcceptTcpClient())
+				{
+					c.ReceiveTimeout = 10000;
+					var reader = new StreamReader(c.GetStream());
+					Assert.Equal("CAP REQ :sasl", reader.ReadLine());
+					new StreamWriter(c.GetStream()) { AutoFlush = true }.Write(":fake.local CAP * NAK :sasl\r\n");
+					string line;
+					while ((line = reader.ReadLine()) != "CAP END")
+						Assert.NotNull(line);
+				}
+			}
+			finally { App.Disconnect(server); listener.Stop(); }
 		}
 
 		[Fact]

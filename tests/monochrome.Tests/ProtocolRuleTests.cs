@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using IRCUtils;
 using Xunit;
@@ -171,6 +176,41 @@ namespace monochrome.Tests
 			Assert.True(Misc.WildCardTest("*a*b", "xaab"));
 			Assert.False(Misc.WildCardTest("a*c", "abd"));
 			Assert.False(Misc.WildCardTest("?", ""));
+		}
+
+		[Fact]
+		public void TextUtils_ReverseTurnsBracketsKeepsPairs()
+		{
+			Assert.Equal("(b\r\n\U0001F600a)", TextUtils.Reverse("(a\U0001F600\r\nb)"));
+		}
+
+		// NetStreamText (internal): lines that came in one read are returned one a call, with no more data
+		[Fact]
+		public void NetStreamText_ReadLineReturnsBufferedLines()
+		{
+			Type text = typeof(ServerParams).Assembly.GetType("monochrome.NetStreamText"), argType = typeof(ServerParams).Assembly.GetType("monochrome.NetStreamArg");
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			try
+			{
+				object arg = Activator.CreateInstance(argType);
+				argType.GetField("remoteHost").SetValue(arg, "127.0.0.1");
+				argType.GetField("remotePort").SetValue(arg, ((IPEndPoint)listener.LocalEndpoint).Port);
+				object stream = Activator.CreateInstance(text, Encoding.UTF8, null);
+				((Task)text.GetMethod("Open").Invoke(stream, new[] { arg, CancellationToken.None })).Wait();
+				using (TcpClient peer = listener.AcceptTcpClient())
+				{
+					byte[] lines = Encoding.UTF8.GetBytes("one\r\ntwo\r\nthree\r\n");
+					peer.GetStream().Write(lines, 0, lines.Length);
+					foreach (string expected in new[] { "one", "two", "three" })
+					{
+						var read = (Task<string>)text.GetMethod("ReadLine").Invoke(stream, new object[] { CancellationToken.None });
+						Assert.True(read.Wait(5000), "no line " + expected);
+						Assert.Equal(expected, read.Result);
+					}
+				}
+			}
+			finally { listener.Stop(); }
 		}
 
 		[Fact]

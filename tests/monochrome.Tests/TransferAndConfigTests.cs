@@ -200,6 +200,20 @@ namespace monochrome.Tests
 						Serve(l3, new byte[] { 7, 7 });
 						WaitForLabel(DccWindow<DCCReceiveWindow>("mate.bin from " + mate.Nick), "Transfer complete");
 
+						// the sender stalls after two bytes: Cancel closes the connection
+						raw.Send("PRIVMSG " + nb + " :\u0001DCC SEND stall.bin 2130706433 " + port2 + " 10\u0001");
+						Task<TcpClient> accepted = l2.AcceptTcpClientAsync();
+						Assert.True(accepted.Wait(15000), "the receiver connects");
+						using (TcpClient c = accepted.Result)
+						{
+							c.ReceiveTimeout = 5000;
+							c.GetStream().Write(new byte[] { 1, 2 }, 0, 2);
+							for (int n = 0, r = 1; n < 4 && r > 0; n += r)
+								r = c.GetStream().Read(new byte[4], 0, 4 - n);
+							Press(DccWindow<DCCReceiveWindow>("stall.bin from " + raw.Nick), "Cancel");
+							Assert.Equal(0, c.GetStream().Read(new byte[4], 0, 4));
+						}
+
 						other.Send("PRIVMSG " + nb + " :\u0001DCC SEND \"../ask me.bin\" 2130706433 " + port + " 10\u0001");
 						DCCReceiveWindow rw = DccWindow<DCCReceiveWindow>(".._ask me.bin from " + other.Nick);
 						WaitForLabel(rw, "Save to: " + Path.Combine(dir, ".._ask me.bin"));
@@ -247,6 +261,19 @@ namespace monochrome.Tests
 						Assert.Equal(data.Skip(30000), got);
 					}
 					WaitForLabel(DccWindow<DCCSendWindow>("r.bin to " + raw.Nick), "Transfer complete");
+
+					// the receiver takes the file but sends no acknowledgement: Cancel closes the connection
+					CloseDccWindows();
+					SendFile(a, raw.Nick, src);
+					offer = raw.Expect("PRIVMSG " + raw.Nick, "\u0001DCC SEND r.bin ").TrimEnd('\u0001').Split(' ');
+					using (var c = new TcpClient("127.0.0.1", int.Parse(offer[offer.Length - 2])))
+					{
+						c.ReceiveTimeout = 5000;
+						for (int n = 0, r = 1; n < data.Length && r > 0; n += r)
+							r = c.GetStream().Read(new byte[data.Length], 0, data.Length - n);
+						Press(DccWindow<DCCSendWindow>("r.bin to " + raw.Nick), "Cancel");
+						Assert.Equal(0, c.GetStream().Read(new byte[1], 0, 1));
+					}
 
 					App.Ui(() => { PreferencesData p = PreferencesManager.Current; p.xferPortRange = "5000-4000"; PreferencesManager.Current = p; });
 					SendFile(a, raw.Nick, src);
@@ -367,6 +394,8 @@ namespace monochrome.Tests
 					System.Drawing.Color color = System.Drawing.Color.FromArgb(255, 10, 20, 30);
 					App.Ui(() => { PreferencesData p = PreferencesManager.Current; p.colorBackground = ColorDesc.FromPlatformColor(color); PreferencesManager.Current = p; });
 					Assert.Equal(color.ToArgb(), App.Ui(() => App.AllControls(a).OfType<ChannelView>().First().BackColor.ToArgb()));
+					// a text preference set to null, twice: the old and new values still compare
+					App.Ui(() => { PreferencesData p = PreferencesManager.Current; p.partMessage = null; PreferencesManager.Current = p; PreferencesManager.Current = p; });
 				}
 				finally
 				{

@@ -166,8 +166,8 @@ namespace monochrome.IRCScripts
 					
 					ctx.Command(new IRCCommand("AUTHENTICATE", data));
 					
-					reply = await events.WaitForReply("900", timeout); // sasl success
-					if (reply == null)
+					reply = await events.WaitFor((Func<IRCEvent, object>)(e => (e.What == "900" || e.What == "904") ? e : null), timeout) as IRCEvent; // sasl success, or 904: failure
+					if (reply == null || reply.What == "904")
 						throw new Exception("SASL authentication failure");
 					
 					reply = await events.WaitForReply("903", timeout); // sasl success
