@@ -293,7 +293,12 @@ namespace monochrome.Tests
 					Assert.Matches(@"(?m)^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\] <" + s.Raw.Nick + "> worth logging\r$", log);
 				}
 			}
-			finally { SetPrefs(saved); if (Directory.Exists(dir)) Directory.Delete(dir, true); }
+			finally
+			{
+				SetPrefs(saved);
+				// the closing session's lines are still being written in the background: remove the folder once they are
+				App.WaitUntil(() => { try { if (Directory.Exists(dir)) Directory.Delete(dir, true); return true; } catch (IOException) { return false; } }, "log folder removed");
+			}
 		}
 
 		// J36 rules: a ".\" path is under the preferences folder, split logs carry the date, no logging writes nothing
