@@ -7,7 +7,7 @@ using Xunit;
 
 namespace monochrome.Tests
 {
-	// Channel jobs J08-J15: the program's connection in its channel windows, RawClients as the other members.
+	// Channels: the program's connection in its channel windows, RawClients as the other members.
 	public class ChannelTests
 	{
 		const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
@@ -79,7 +79,7 @@ namespace monochrome.Tests
 
 		static string TopicBox(ChannelWindow w) { return App.Ui(() => F<TextBox>(w, "topicBox").Text); }
 
-		// J08: /JOIN opens the channel window with the topic, the members with their prefixes and the modes
+		// /JOIN opens the channel window with the topic, the members with their prefixes and the modes
 		[Fact]
 		public void Join_ShowsWindowNamesModesAndTopic()
 		{
@@ -103,7 +103,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J09: /PART sends the reason; the window stays, emptied; closing a joined window parts with the default message
+		// /PART sends the reason; the window stays, emptied; closing a joined window parts with the default message
 		[Fact]
 		public void Part_SendsReasonAndEmptiesWindow()
 		{
@@ -128,7 +128,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J10: others' joins, mode changes, nick changes, kicks, parts and quits are shown and the name list follows
+		// others' joins, mode changes, nick changes, kicks, parts and quits are shown and the name list follows
 		[Fact]
 		public void OthersActivity_ShownAndNameListFollows()
 		{
@@ -187,7 +187,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J11: /TOPIC sets the topic; someone else's change and a /TOPIC query are shown; the topic box follows
+		// /TOPIC sets the topic; someone else's change and a /TOPIC query are shown; the topic box follows
 		[Fact]
 		public void Topic_SetAndShown()
 		{
@@ -214,7 +214,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J12: /MODE in a channel, with a named channel from the server window, /^MODE and /UMODE
+		// /MODE in a channel, with a named channel from the server window, /^MODE and /UMODE
 		[Fact]
 		public void Mode_ChannelAndUserModes()
 		{
@@ -243,7 +243,7 @@ namespace monochrome.Tests
 			});
 		}
 
-		// J13: /OP (merged into one MODE), /KICK, /BAN, /KICKBAN and /RKICK
+		// /OP (merged into one MODE), /KICK, /BAN, /KICKBAN and /RKICK
 		[Fact]
 		public void OpKickBan_BySlashCommands()
 		{
@@ -277,7 +277,7 @@ namespace monochrome.Tests
 			});
 		}
 
-		// J13: the name list's Op Commands act on the selected nicks
+		// the name list's Op Commands act on the selected nicks
 		[Fact]
 		public void OpKickBan_FromNameListMenu()
 		{
@@ -327,7 +327,7 @@ namespace monochrome.Tests
 			return App.Ui(() => F<ListView>(l, "listView").Items.Cast<ListViewItem>().Select(i => i.Text).OrderBy(t => t).ToArray());
 		}
 
-		// J14: /BANLIST and the channel menu open the ban, exemption and invite lists; Remove sends MODE -b; parting closes them
+		// /BANLIST and the channel menu open the ban, exemption and invite lists; Remove sends MODE -b; parting closes them
 		[Fact]
 		public void BanLists_ShownAndEdited()
 		{
@@ -365,7 +365,7 @@ namespace monochrome.Tests
 			});
 		}
 
-		// J15: /INVITE is sent and confirmed; an incoming invitation is shown and lets the program into a +i channel
+		// /INVITE is sent and confirmed; an incoming invitation is shown and lets the program into a +i channel
 		[Fact]
 		public void Invite_SentAndReceived()
 		{
@@ -466,7 +466,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J08 branches: several channels with keys in one /JOIN; a missing key or invitation shows the server's refusal
+		// several channels with keys in one /JOIN; a missing key or invitation shows the server's refusal
 		[Fact]
 		public void Join_KeysSeveralChannelsAndFailures()
 		{
@@ -492,7 +492,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J09/J10 rule: the query window of a member learns when they join or leave, and when we leave the channel
+		// Rule: the query window of a member learns when they join or leave, and when we leave the channel
 		[Fact]
 		public void QueryWindow_FollowsChannelPresence()
 		{
@@ -535,7 +535,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J08 rule: the name list sorts by status, then name; a click on the Name column sorts by name, a second click reverses it
+		// Rule: the name list sorts by status, then name; a click on the Name column sorts by name, a second click reverses it
 		[Fact]
 		public void NameList_SortsByStatusThenName()
 		{

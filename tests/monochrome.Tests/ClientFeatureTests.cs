@@ -76,7 +76,7 @@ namespace monochrome.Tests
 			return App.Children.OfType<TriggerLog>().First();
 		}
 
-		// J32: lines typed at once go out a few at first, then paced by FloodControl
+		// lines typed at once go out a few at first, then paced by FloodControl
 		[Fact]
 		public void FloodControlPacesTypedLines()
 		{
@@ -93,7 +93,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J32 /STOP: drops the queued lines (never sent nor echoed); with nothing queued it says so
+		// /STOP drops the queued lines (never sent nor echoed); with nothing queued it says so
 		[Fact]
 		public void StopDropsQueuedLines()
 		{
@@ -115,7 +115,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J33: a message with the program's nick or a trigger word is highlighted and copied to the trigger log
+		// a message with the program's nick or a trigger word is highlighted and copied to the trigger log
 		[Fact]
 		public void HighlightsReachTriggerLog()
 		{
@@ -139,7 +139,7 @@ namespace monochrome.Tests
 			finally { SetPrefs(saved); }
 		}
 
-		// J33 rules: a trigger inside another word, a case-sensitive miss and our own line are not highlights
+		// Trigger word rules: a trigger inside another word, a case-sensitive miss and our own line are not highlights
 		[Fact]
 		public void TriggerWordRules()
 		{
@@ -185,7 +185,7 @@ namespace monochrome.Tests
 			App.Ui(() => { box.Text = text; box.SelectionStart = caret; });
 		}
 
-		// J34: Tab completes a channel member's nick (most recent speaker first), repeated Tab cycles, Shift+Tab goes back
+		// Tab completes a channel member's nick (most recent speaker first), repeated Tab cycles, Shift+Tab goes back
 		[Fact]
 		public void TabCompletesNicks()
 		{
@@ -205,7 +205,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J34 rules: channel names complete without ": ", mid-line nicks get no suffix, no match leaves the text
+		// Tab completion rules: channel names complete without ": ", mid-line nicks get no suffix, no match leaves the text
 		[Fact]
 		public void TabCompletionRules()
 		{
@@ -223,7 +223,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J35: a user alias "name=command" runs its command with the typed parameters appended
+		// a user alias "name=command" runs its command with the typed parameters appended
 		[Fact]
 		public void AliasRunsCommand()
 		{
@@ -243,7 +243,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J35 rules: names are case-insensitive and may carry '/', an alias beats a built-in, a removed alias is unknown
+		// Alias rules: names are case-insensitive and may carry '/', an alias beats a built-in, a removed alias is unknown
 		[Fact]
 		public void AliasRules()
 		{
@@ -273,7 +273,7 @@ namespace monochrome.Tests
 			return content;
 		}
 
-		// J36: channel lines are appended to <loggingPath>/<net>/<channel>.txt with the logging timestamp
+		// channel lines are appended to <loggingPath>/<net>/<channel>.txt with the logging timestamp
 		[Fact]
 		public void ChannelLinesAreLogged()
 		{
@@ -301,7 +301,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J36 rules: a ".\" path is under the preferences folder, split logs carry the date, no logging writes nothing
+		// Logging rules: a ".\" path is under the preferences folder, split logs carry the date, no logging writes nothing
 		[Fact]
 		public void LoggingRules()
 		{
@@ -333,7 +333,7 @@ namespace monochrome.Tests
 			finally { SetPrefs(saved); }
 		}
 
-		// J37: /WIN n, NEXT, PREV switch the shown window, /WIN MOVE reorders, /CLEAR empties the view
+		// /WIN n, NEXT, PREV switch the shown window, /WIN MOVE reorders, /CLEAR empties the view
 		[Fact]
 		public void WinSwitchesMovesAndClears()
 		{
@@ -359,7 +359,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J37 rules: bad indices and words are reported, /WIN CLOSE closes the window
+		// /WIN rules: bad indices and words are reported, /WIN CLOSE closes the window
 		[Fact]
 		public void WinErrors()
 		{
@@ -379,7 +379,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J39: bold and mIRC colours are shown as styles of the plain text and drawn in colour
+		// bold and mIRC colours are shown as styles of the plain text and drawn in colour
 		[Fact]
 		public void IrcFormattingIsDrawn()
 		{
@@ -426,7 +426,7 @@ namespace monochrome.Tests
 			});
 		}
 
-		// J39 rules: displayColors off strips the colour, displayFormatting off strips bold; \x0f ends both
+		// Formatting rules: displayColors off strips the colour, displayFormatting off strips bold; \x0f ends both
 		[Fact]
 		public void DisplayPreferencesStripStyles()
 		{

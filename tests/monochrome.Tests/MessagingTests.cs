@@ -7,7 +7,7 @@ using Xunit;
 
 namespace monochrome.Tests
 {
-	// Messaging jobs (J16-J22, J38): talking, incoming messages and notices, /MSG, /NOTICE, queries,
+	// Messaging: talking, incoming messages and notices, /MSG, /NOTICE, queries,
 	// /ME, CTCP, /RAW, /ECHO. The program and a RawClient talk through the shared server.
 	public class MessagingTests
 	{

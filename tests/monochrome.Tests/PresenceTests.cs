@@ -6,7 +6,7 @@ using Xunit;
 
 namespace monochrome.Tests
 {
-	// Nick, away, ignore and the information commands (jobs J23-J29)
+	// Nick, away, ignore and the information commands
 	public class PresenceTests
 	{
 		// connects a fresh nick, runs the body, and always closes the server window

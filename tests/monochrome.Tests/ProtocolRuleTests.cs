@@ -13,7 +13,7 @@ using Xunit;
 
 namespace monochrome.Tests
 {
-	// The protocol rules the jobs rest on, called directly as ServerConnection calls them.
+	// The protocol rules the program rests on, called directly as ServerConnection calls them.
 	public class ProtocolRuleTests
 	{
 		static string Mode(ModeChange m) { return (m.sign ? "+" : "-") + m.action + (m.param != null ? " " + m.param : ""); }

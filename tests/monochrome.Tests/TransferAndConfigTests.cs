@@ -100,7 +100,7 @@ namespace monochrome.Tests
 			return data;
 		}
 
-		// J30 + J31: one connection offers a file with /SENDFILE, the other accepts it with the Accept button
+		// one connection offers a file with /SENDFILE, the other accepts it with the Accept button
 		[Fact]
 		public void SendFileToOtherConnection()
 		{
@@ -121,7 +121,7 @@ namespace monochrome.Tests
 			});
 		}
 
-		// J30/J31 resume: a partial file at the target; Resume -> DCC RESUME -> DCC ACCEPT -> only the rest is sent
+		// Resume: a partial file at the target; Resume -> DCC RESUME -> DCC ACCEPT -> only the rest is sent
 		[Fact]
 		public void ResumePartialFile()
 		{
@@ -164,7 +164,7 @@ namespace monochrome.Tests
 			return listener;
 		}
 
-		// J31 rules: offers from an auto-accept user mask or from someone on an auto-accept channel start at
+		// Receive rules: offers from an auto-accept user mask or from someone on an auto-accept channel start at
 		// once; a short transfer is reported and a new offer of the file resumes it (RESUME/ACCEPT on the new
 		// port); anyone else's offer waits for Accept, Cancel leaves no file; a path in the name stays in the folder
 		[Fact]
@@ -229,7 +229,7 @@ namespace monochrome.Tests
 			}
 		}
 
-		// J30 rules: the offer names our DCC address and a port of xferPortRange; a RESUME past the end is
+		// Send rules: the offer names our DCC address and a port of xferPortRange; a RESUME past the end is
 		// refused, a valid one is accepted and the port serves the rest of the file; an invalid range is reported
 		[Fact]
 		public void SendPortRangeAndResumeRequests()
@@ -302,7 +302,7 @@ namespace monochrome.Tests
 			return ((System.Collections.IEnumerable)list).Cast<object>().Select(o => o is string ? (string)o : (string)o.GetType().GetProperty("Key").GetValue(o)).Where(names.Contains).ToArray();
 		}
 
-		// J40: presets stored in the preferences file, read back, default server, auto-connect at start-up, removed
+		// presets stored in the preferences file, read back, default server, auto-connect at start-up, removed
 		[Fact]
 		public void ServerPresets()
 		{
@@ -361,7 +361,7 @@ namespace monochrome.Tests
 
 		static readonly FieldInfo s_document = typeof(PreferencesManager).GetField("m_document", BindingFlags.Static | BindingFlags.NonPublic);
 
-		// J41: a preferences file is read at start (the program's real name), /IGNORE writes the file back
+		// a preferences file is read at start (the program's real name), /IGNORE writes the file back
 		// and it reads back; a colour change reaches the open windows at once
 		[Fact]
 		public void PreferencesLoadSaveAndLiveApply()
