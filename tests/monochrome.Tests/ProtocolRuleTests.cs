@@ -188,7 +188,7 @@ namespace monochrome.Tests
 		[Fact]
 		public void NetStreamText_ReadLineReturnsBufferedLines()
 		{
-			Type text = typeof(ServerParams).Assembly.GetType("monochrome.NetStreamText"), argType = typeof(ServerParams).Assembly.GetType("monochrome.NetStreamArg");
+			Type streamType = typeof(ServerParams).Assembly.GetType("monochrome.NetStreamText"), argType = typeof(ServerParams).Assembly.GetType("monochrome.NetStreamArg");
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
 			try
@@ -196,15 +196,15 @@ namespace monochrome.Tests
 				object arg = Activator.CreateInstance(argType);
 				argType.GetField("remoteHost").SetValue(arg, "127.0.0.1");
 				argType.GetField("remotePort").SetValue(arg, ((IPEndPoint)listener.LocalEndpoint).Port);
-				object stream = Activator.CreateInstance(text, Encoding.UTF8, null);
-				((Task)text.GetMethod("Open").Invoke(stream, new[] { arg, CancellationToken.None })).Wait();
+				object stream = Activator.CreateInstance(streamType, Encoding.UTF8, null);
+				((Task)streamType.GetMethod("Open").Invoke(stream, new[] { arg, CancellationToken.None })).Wait();
 				using (TcpClient peer = listener.AcceptTcpClient())
 				{
 					byte[] lines = Encoding.UTF8.GetBytes("one\r\ntwo\r\nthree\r\n");
 					peer.GetStream().Write(lines, 0, lines.Length);
 					foreach (string expected in new[] { "one", "two", "three" })
 					{
-						var read = (Task<string>)text.GetMethod("ReadLine").Invoke(stream, new object[] { CancellationToken.None });
+						var read = (Task<string>)streamType.GetMethod("ReadLine").Invoke(stream, new object[] { CancellationToken.None });
 						Assert.True(read.Wait(5000), "no line " + expected);
 						Assert.Equal(expected, read.Result);
 					}
