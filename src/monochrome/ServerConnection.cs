@@ -563,7 +563,7 @@ namespace monochrome
 
         public void addModeCommands (string context, IEnumerable<String> modes)
         {
-            // needDelay a list of +-mode, prefixed by "/MODE #channel ", to be executed on the server
+            // a list of +-mode, prefixed by "/MODE #channel ", to be executed on the server
             IMessageWindow window;
 
             if (printContextOutput_ResolveWindow (context, out window))
@@ -576,25 +576,25 @@ namespace monochrome
         {
             try
             {
-                LinkedList <string> needItems = new LinkedList <string> ();
+                LinkedList <string> pendingModes = new LinkedList <string> ();
 
                 foreach (string mode in modes)
                 {
-                    needItems.AddLast (mode);
+                    pendingModes.AddLast (mode);
 
-                    if (needItems.Count >= InstanceData.Modes)
+                    if (pendingModes.Count >= InstanceData.Modes)
                     {
                         runCommand ("/MODE " + context + " "
-                            + MergeModes (needItems), contextWindow);
+                            + MergeModes (pendingModes), contextWindow);
 
-                        needItems.Clear ();
+                        pendingModes.Clear ();
                     }
                 }
 
-                if (needItems.Count > 0)
+                if (pendingModes.Count > 0)
                 {
                     runCommand ("/MODE " + context + " " + 
-                        MergeModes (needItems), contextWindow);
+                        MergeModes (pendingModes), contextWindow);
                 }
             }
             catch (Exception excp)
@@ -620,18 +620,18 @@ namespace monochrome
                 timestamp = "[timestamp error]";
             }
 
-            TextLine	message2 = TextLine.Simple (timestamp, TextStyle.Gray) + " " + message;
+            TextLine	stampedLine = TextLine.Simple (timestamp, TextStyle.Gray) + " " + message;
 
             PreferencesData prefs = PreferencesManager.Current;
             if (!prefs.displayColors)
-                message2 = message2.StripCustomColors ();
+                stampedLine = stampedLine.StripCustomColors ();
             if (!prefs.displayFormatting)
-                message2 = message2.StripCustomFormatting ();
+                stampedLine = stampedLine.StripCustomFormatting ();
 
             if (isHighlight)
-                message2 = message2.AddHighlight ();
+                stampedLine = stampedLine.AddHighlight ();
 
-            context.PrintOutputV2 (message2);
+            context.PrintOutputV2 (stampedLine);
         }
 
         public string GetPingParam ()
@@ -751,7 +751,7 @@ namespace monochrome
                 {
                     if (resolveResult is String)
                     {
-                        Debug.WriteLine ("Alias evaluated to: " + (String)resolveResult);
+                        Debug.WriteLine ("Alias evaluated to: " + resolveResult);
                         runCommand ((String)resolveResult, contextWindow);
                         return true;
                     }
@@ -1414,16 +1414,16 @@ namespace monochrome
                         String[] split = param.Split (
                             new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
-                        String target = action.Substring (1);
+                        String commandName = action.Substring (1);
 
                         switch (split.Length)
                         {
                             case 1:
-                                addCommand (new IRCCommand (target, new string[] { split[0], split[0] }));
+                                addCommand (new IRCCommand (commandName, new string[] { split[0], split[0] }));
                                 break;
 
                             case 2:
-                                addCommand (new IRCCommand (target, new string[] { split[0], split[1] }));
+                                addCommand (new IRCCommand (commandName, new string[] { split[0], split[1] }));
                                 break;
 
                             default:
@@ -1601,27 +1601,27 @@ namespace monochrome
 
             PreferencesData curPrefs = Prefs;
             String [] input = param.Split (new Char [] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            String [] output;
+            String [] currentList;
 
-            output = half ? curPrefs.getHalfIgnoreList () : curPrefs.getIgnoreList ();
+            currentList = half ? curPrefs.getHalfIgnoreList () : curPrefs.getIgnoreList ();
 
-            String temp = "";
+            String newList = "";
             bool hasChanges = false;
             String lineFeed = "\r\n";
             String action = half ? "halfignored" : "ignored";
 
             if (add)
             {
-                foreach (String old in output)
+                foreach (String old in currentList)
                 {
-                    temp += old + lineFeed;
+                    newList += old + lineFeed;
                 }
 
                 foreach (String fresh in input)
                 {
-                    if (!_updateIgnoreHaveItem (output, fresh))
+                    if (!_updateIgnoreHaveItem (currentList, fresh))
                     {
-                        temp += fresh + lineFeed;
+                        newList += fresh + lineFeed;
                         hasChanges = true;
                         printOutputHere (contextWindow, fresh + " " + action + ".");
                     }
@@ -1633,11 +1633,11 @@ namespace monochrome
             }
             else
             {
-                foreach (String old in output)
+                foreach (String old in currentList)
                 {
                     if (!_updateIgnoreHaveItem (input, old))
                     {
-                        temp += old + lineFeed;
+                        newList += old + lineFeed;
                     }
                     else
                     {
@@ -1650,9 +1650,9 @@ namespace monochrome
             if (hasChanges)
             {
                 if (half)
-                    curPrefs.halfIgnore = temp;
+                    curPrefs.halfIgnore = newList;
                 else
-                    curPrefs.ignore = temp;
+                    curPrefs.ignore = newList;
 
                 m_delegate.ExternalUpdatePreferences (curPrefs);
             }
@@ -1985,17 +1985,15 @@ namespace monochrome
                 ushort remotePort = Convert.ToUInt16 (tokens [2]);
                 ulong resumeOffset = Convert.ToUInt64 (tokens [3]);
 
-                string nick = Nicks.Extract (source);
-                DCCResumeRequested (nick, inFileName, remotePort, resumeOffset);
+                DCCResumeRequested (sourceNick, inFileName, remotePort, resumeOffset);
             }
             else if (action == "ACCEPT")
             {
                 string inFileName = tokens [1];
                 ushort remotePort = Convert.ToUInt16 (tokens [2]);
                 ulong resumeOffset = Convert.ToUInt64 (tokens [3]);
-                string nick = Nicks.Extract (source);
 
-                DCCResumeAccepted (nick, inFileName, remotePort, resumeOffset);
+                DCCResumeAccepted (sourceNick, inFileName, remotePort, resumeOffset);
             }
         }
 
@@ -2082,12 +2080,12 @@ namespace monochrome
             else
             {
                 // CTCP Request
-                bool nopdef = true;
-                bool doDef = true;
+                bool doDefault = true;
+                bool defDelim = true;
    
                 if (cmd == "PING")
                 {
-                    nopdef = false;
+                    doDefault = false;
                     addCommand (Commands.CTCPReply (Nicks.Extract (source), "PING", param));
                 }
                 else if (cmd == "VERSION")
@@ -2098,12 +2096,12 @@ namespace monochrome
                 else if (cmd == "ACTION")
                 {
                     // ACTION is a request
-                    nopdef = false;
+                    doDefault = false;
                     handleAction (targetNick, source, param);
                 }
                 else if (cmd == "DCC")
                 {
-                    nopdef = false;
+                    doDefault = false;
                     handleDCC (source, param);
                 }
                 else if (cmd == "TIME")
@@ -2113,11 +2111,11 @@ namespace monochrome
                 }
 
                 // Standard "print" handler
-                if (nopdef)
+                if (doDefault)
                 {
                     String message = "CTCP " + cmd;
 
-                    if (doDef && param != "")
+                    if (defDelim && param != "")
                         message += ": " + param;
 
                     handleEventNotice (source, target, message);
@@ -2180,9 +2178,9 @@ namespace monochrome
                     {
                         handleEventNotice (source, target, plainText);
                     }
-                    catch (Exception excp2)
+                    catch (Exception excp)
                     {
-                        PrintServerOutput ("Notice handling failure: " + excp2.Message);
+                        PrintServerOutput ("Notice handling failure: " + excp.Message);
                         throw;
                     }
                 }
@@ -2192,9 +2190,9 @@ namespace monochrome
                     {
                         handleEventMessage (source, target, plainText);
                     }
-                    catch (Exception excp2)
+                    catch (Exception excp)
                     {
-                        PrintServerOutput ("Message handling failure: " + excp2.Message);
+                        PrintServerOutput ("Message handling failure: " + excp.Message);
                         throw;
                     }
                 }
@@ -2222,8 +2220,7 @@ namespace monochrome
 
             bool contextIsChannel;
 
-            PreferencesData curPrefs = Prefs;
-            String[] halfIgnore = curPrefs.getHalfIgnoreList ();
+            String[] halfIgnore = Prefs.getHalfIgnoreList ();
 
             if (context == null)
                 contextIsChannel = false;
@@ -2408,7 +2405,6 @@ namespace monochrome
 
             String context;
 
-            String targetNick = target;
             String sourceNick = Nicks.Extract (source);
 
             if (Nicks.Equals (target, ownNick))
@@ -2417,7 +2413,7 @@ namespace monochrome
             }
             else
             {
-                context = targetNick;
+                context = target;
             }
 
             // open a query for the user, but do not activate the window
@@ -2733,11 +2729,11 @@ namespace monochrome
                     uint code = Convert.ToUInt32 (eventData.What);
 
                     // Just keep track of presence here - no noticable harm would be caused
-                    String newOwnHost = eventData.Data [0];
-                    if (Nicks.IsValid (newOwnHost) && !Nicks.Equals (ownNick, newOwnHost))
+                    String reportedNick = eventData.Data [0];
+                    if (Nicks.IsValid (reportedNick) && !Nicks.Equals (ownNick, reportedNick))
                     {
                         PrintServerOutput ("WARNING: own nick changed silently.");
-                        onNickChange (ownNick, newOwnHost);
+                        onNickChange (ownNick, reportedNick);
                     }
 
                     if (code == 311 || code == 314 || InstanceData.CurrentWhoisResponseNick != null)
@@ -3075,7 +3071,7 @@ namespace monochrome
                                         break;
                                 }
 
-                                String localName = eventData.Data [1];
+                                String channelName = eventData.Data [1];
                                 BanDescription banDesc =
                                     new BanDescription ();
 
@@ -3091,7 +3087,7 @@ namespace monochrome
                                 else
                                     banDesc.Date = DateTime.MinValue;
 
-                                InstanceData.SetCurrentBanListChannel (modeChar, localName);
+                                InstanceData.SetCurrentBanListChannel (modeChar, channelName);
                                 InstanceData.CurrentBanList.AddLast (banDesc);
                                 allowOutput = false;
                             }
@@ -3119,14 +3115,14 @@ namespace monochrome
                                         break;
                                 }
 
-                                String localName = eventData.Data [1];
-                                InstanceData.SetCurrentBanListChannel (modeChar, localName);
+                                String channelName = eventData.Data [1];
+                                InstanceData.SetCurrentBanListChannel (modeChar, channelName);
 
                                 // Show banlist in window
                                 IChannelWindow banListTarget;
 
-                                if (this.ChannelStatus (localName).IsOn &&
-                                    FindChannel (localName, out banListTarget))
+                                if (this.ChannelStatus (channelName).IsOn &&
+                                    FindChannel (channelName, out banListTarget))
                                 {
                                     banListTarget.OnBanList (modeChar, InstanceData.CurrentBanList);
                                 }
@@ -3267,8 +3263,7 @@ namespace monochrome
                 else if (eventData.What == "ERROR")
                 {
                     // Server error (spammed on nick stealing)
-                    String what = eventData.Data [0];
-                    PrintServerOutput ("Error: " + what);
+                    PrintServerOutput ("Error: " + eventData.Data [0]);
                 }
                 else if (eventData.What == "CAP")
                 {
@@ -3330,20 +3325,20 @@ namespace monochrome
             }
         }
 
-        void printUserActivity (string context, TextLine activity)
+        void printUserActivity (string userString, TextLine activity)
         {
             // uses + or - user string matching
 
-            String user = Nicks.Extract (context);
+            String user = Nicks.Extract (userString);
 
             if (IRCWindows.ContainsKey (user))
                 printContextOutput (user, activity);
 
-            foreach (String context2 in IRCWindows.Keys)
+            foreach (String context in IRCWindows.Keys)
             {
-                if (IRCWindows[context2] is IChannelWindow)
+                if (IRCWindows[context] is IChannelWindow)
                 {
-                    String channel = context2;
+                    String channel = context;
                     if (this.ChannelStatus (channel).HaveNick (user))
                         printContextOutput (channel, activity);
                 }
@@ -3666,17 +3661,17 @@ namespace monochrome
 
         static Exception walkNetException (Exception e)
         {
-            Exception old = e;  // probably enough
+            Exception current = e;  // probably enough
 
             while (true)
             {
-                if (old is SocketException)
-                    return old;
+                if (current is SocketException)
+                    return current;
 
-                if (old.InnerException == null)
+                if (current.InnerException == null)
                     return e;
 
-                old = old.InnerException;
+                current = current.InnerException;
             }
         }
 
