@@ -179,7 +179,7 @@ namespace monochrome
 		protected override void OnMouseWheel(MouseEventArgs e)
 		{
 			base.OnMouseWheel(e);
-			int value = m_scroll.Value - e.Delta * SystemInformation.MouseWheelScrollLines * Font.Height / 120;
+			int value = m_scroll.Value - e.Delta * SystemInformation.MouseWheelScrollLines * Font.Height / SystemInformation.MouseWheelScrollDelta;
 			m_scroll.Value = Math.Max(0, Math.Min(MaxScroll, value));
 		}
 

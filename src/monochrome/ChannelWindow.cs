@@ -22,8 +22,7 @@ namespace monochrome
             }
             private int rate(object item)
             {
-                var sub = ((ListViewItem)item).SubItems[1];
-                var txt = sub.Text;
+                var txt = ((ListViewItem)item).SubItems[1].Text;
                 for (int i = 0; i < svPrefixes.Length; i++)
                 {
                     if (txt.IndexOf(svPrefixes[i]) >= 0)
@@ -362,9 +361,7 @@ namespace monochrome
 
         private bool listAvailable(char type)
         {
-            var myData = Connection.InstanceData;
-            var modeSpecs = myData.ModeSpecs;
-            var chanModes = modeSpecs.ChanModes;
+            var chanModes = Connection.InstanceData.ModeSpecs.ChanModes;
             if (chanModes == null)
                 return false;
             return chanModes[0].IndexOf(type) >= 0;
@@ -424,10 +421,10 @@ namespace monochrome
             if (item == null)
                 return;
 
-            Color updt = isAway ? SystemColors.GrayText : Color.Empty;
-            if (item.ForeColor != updt)
+            Color foreColor = isAway ? SystemColors.GrayText : Color.Empty;
+            if (item.ForeColor != foreColor)
             {
-                item.ForeColor = updt;
+                item.ForeColor = foreColor;
             }
         }
         private void onUserActive(string source)

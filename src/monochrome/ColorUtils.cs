@@ -13,7 +13,7 @@ namespace monochrome
 		}
 		public static bool LooksLikeBlackBackground(System.Drawing.Color col)
 		{
-			return ((((int)(col.R)) + ((int)(col.G)) + ((int)(col.B))) < 128);
+			return col.R + col.G + col.B < 128;
 		}
 		public static System.Drawing.Color ColorFromRGB(RGB rgb)
 		{
@@ -23,18 +23,18 @@ namespace monochrome
 		/// Convert HSL to RGB
 		public static RGB HSLtoRGB(HSL val)
 		{
-			RGB myATest;
+			RGB result;
 			if (val.Saturation == 0d)
 			{
 				//Achromatic - technically undefined
-				myATest.Red = myATest.Green = myATest.Blue = val.Luminance;
+				result.Red = result.Green = result.Blue = val.Luminance;
 			}
 			else
 			{
 				//Chromatic
 				double HuePrime = val.Hue * 6d;
 				int HueSegment = (int)Math.Floor(HuePrime);
-				double HueRemainder = HuePrime - (double)HueSegment;
+				double HueRemainder = HuePrime - HueSegment;
 
 				double Variable1, Variable2;
 				if (val.Luminance < 0.5d)
@@ -58,39 +58,39 @@ namespace monochrome
 				switch (HueSegment)
 				{
 					case 0:
-						myATest.Red = Variable1;
-						myATest.Green = HueRemainder * Variable1 + (1d - HueRemainder) * Variable2;
-						myATest.Blue = Variable2;
+						result.Red = Variable1;
+						result.Green = HueRemainder * Variable1 + (1d - HueRemainder) * Variable2;
+						result.Blue = Variable2;
 						break;
 					case 1:
-						myATest.Red = (1d - HueRemainder) * Variable1 + HueRemainder * Variable2;
-						myATest.Green = Variable1;
-						myATest.Blue = Variable2;
+						result.Red = (1d - HueRemainder) * Variable1 + HueRemainder * Variable2;
+						result.Green = Variable1;
+						result.Blue = Variable2;
 						break;
 					case 2:
-						myATest.Red = Variable2;
-						myATest.Green = Variable1;
-						myATest.Blue = HueRemainder * Variable1 + (1d - HueRemainder) * Variable2;
+						result.Red = Variable2;
+						result.Green = Variable1;
+						result.Blue = HueRemainder * Variable1 + (1d - HueRemainder) * Variable2;
 						break;
 					case 3:
-						myATest.Red = Variable2;
-						myATest.Green = (1d - HueRemainder) * Variable1 + HueRemainder * Variable2;
-						myATest.Blue = Variable1;
+						result.Red = Variable2;
+						result.Green = (1d - HueRemainder) * Variable1 + HueRemainder * Variable2;
+						result.Blue = Variable1;
 						break;
 					case 4:
-						myATest.Red = HueRemainder * Variable1 + (1d - HueRemainder) * Variable2;
-						myATest.Green = Variable2;
-						myATest.Blue = Variable1;
+						result.Red = HueRemainder * Variable1 + (1d - HueRemainder) * Variable2;
+						result.Green = Variable2;
+						result.Blue = Variable1;
 						break;
 					default:
-						myATest.Red = Variable1;
-						myATest.Green = Variable2;
-						myATest.Blue = (1d - HueRemainder) * Variable1 + HueRemainder * Variable2;
+						result.Red = Variable1;
+						result.Green = Variable2;
+						result.Blue = (1d - HueRemainder) * Variable1 + HueRemainder * Variable2;
 						break;
 				}
 			}
 
-			return myATest;
+			return result;
 		}
 
 		// END OF HSL CONVERSION

@@ -54,9 +54,9 @@ namespace monochrome
 		{
 			if (m_data != null)
 			{
-				foreach (CharSizeCalculator font in m_data.Values)
+				foreach (CharSizeCalculator calc in m_data.Values)
 				{
-					font.Font.Dispose();
+					calc.Font.Dispose();
 				}
 				m_data = null;
 			}

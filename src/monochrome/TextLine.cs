@@ -461,13 +461,13 @@ namespace monochrome
         {
             // fold the first four bytes of the hash into an integer
             var hash = HashString(str);
-            int num = 0;
+            int result = 0;
             for (int i = 0; i < 4; ++i)
             { 
                 if(hash.Length > i)
-                    num |= hash[i] << (i * 8);
+                    result |= hash[i] << (i * 8);
             }
-            return num;
+            return result;
         }
 
         public static TextLine UserName(string text, bool self)
@@ -628,7 +628,7 @@ namespace monochrome
             return ColorDesc.FromString("000000");
         }
 
-        private static int readMircNonsense(string text, int offset, out int width)
+        private static int readMircColorNumber(string text, int offset, out int width)
         {
             char c0 = readCharGuarded(text, offset + 0);
             char c1 = readCharGuarded(text, offset + 1);
@@ -654,15 +654,15 @@ namespace monochrome
             int i = 0;
             while (i < text.Length)
             {
-                int _c = text[i];
-                if (_c < 32)
+                int c = text[i];
+                if (c < 32)
                 {
                     TextStyle newStyle = style;
-                    int padd = 1;
+                    int codeLength = 1;
                     string overrideText = null;
-                    switch (_c)
+                    switch (c)
                     {
-                        case (int)'\x04': /* RGB color */
+                        case '\x04': /* RGB color */
                             try
                             {
                                 if (i + 6 < text.Length)
@@ -671,7 +671,7 @@ namespace monochrome
                                     int fgG = Convert.ToInt32(text.Substring(i + 3, 2), 16);
                                     int fgB = Convert.ToInt32(text.Substring(i + 5, 2), 16);
                                     newStyle.CustomColor = ColorDesc.FromARGB(fgR, fgG, fgB);
-                                    padd = 7;
+                                    codeLength = 7;
                                 }
                             }
                             catch (Exception e) when (e is FormatException || e is ArgumentException)
@@ -679,20 +679,20 @@ namespace monochrome
                                 // malformed formatting, forget it
                             }
                             break;
-                        case (int)'\x03': /* MIRC color */
-                                padd = 1;
+                        case '\x03': /* MIRC color */
+                                codeLength = 1;
                                 int instSize;
                                 int bg = -1;
-                                int fg = readMircNonsense(text, i + padd, out instSize);
-                                padd += instSize;
+                                int fg = readMircColorNumber(text, i + codeLength, out instSize);
+                                codeLength += instSize;
                                 if (instSize > 0)
                                 { /* foreground */
                                     newStyle.SetCustomColor(translateMircColor(fg));
-                                    if (readCharGuarded(text, i + padd) == ',')
+                                    if (readCharGuarded(text, i + codeLength) == ',')
                                     { /* background */
-                                        bg = readMircNonsense(text, i + padd + 1, out instSize);
+                                        bg = readMircColorNumber(text, i + codeLength + 1, out instSize);
                                         if (instSize > 0)
-                                            padd += instSize + 1;
+                                            codeLength += instSize + 1;
                                     }
                                 }
                                 else
@@ -700,23 +700,23 @@ namespace monochrome
                                     newStyle.RevertColor(defaultStyle);
                                 }
                             break;
-                        case (int)'\x0f':
+                        case '\x0f':
                             /* reversion */
                             newStyle.RevertColor(defaultStyle);
                             break;
-                        case (int)'\x02': /* Bold */
+                        case '\x02': /* Bold */
                             newStyle.Bold = !newStyle.Bold;
                             break;
-                        case (int)'\x12': /* Inversion */
+                        case '\x12': /* Inversion */
                             newStyle.Inverse = !newStyle.Inverse;
                             break;
-                        case (int)'\x1d': /* italics */
+                        case '\x1d': /* italics */
                             newStyle.Italic = !newStyle.Italic;
                             break;
-                        case (int)'\x1f': /* underline */
+                        case '\x1f': /* underline */
                             newStyle.Underline = !newStyle.Underline;
                             break;
-                        case (int)'\x1b': /* ANSI color */
+                        case '\x1b': /* ANSI color */
                             {
                                 if (readCharGuarded(text, i + 1) == '[')
                                 {
@@ -826,7 +826,7 @@ namespace monochrome
                                         }
                                         cpos += numLen + 1; // 1 for terminator
                                     } while (t != 'm');
-                                    padd = cpos - i;
+                                    codeLength = cpos - i;
                                 }
                             }
                             break;
@@ -837,7 +837,7 @@ namespace monochrome
                     if (overrideText != null)
                         result.Add(overrideText, newStyle, null);
                     style = newStyle;
-                    linkBase = i += padd;
+                    linkBase = i += codeLength;
                 }
                 else
                 { // regular symbol
@@ -878,7 +878,7 @@ namespace monochrome
         /// </summary>
         /// <param name="style"></param>
         /// <returns></returns>
-        private static TextStyle Filterstyle_CustomColors(TextStyle style)
+        private static TextStyle FilterStyle_CustomColors(TextStyle style)
         {
             if (style.Type == TextStyleType.CustomColor)
             {
@@ -905,7 +905,7 @@ namespace monochrome
 
         public TextLine StripCustomColors()
         {
-            return FilterStyle(Filterstyle_CustomColors);
+            return FilterStyle(FilterStyle_CustomColors);
         }
 
         public TextLine DetectHyperlinks()
