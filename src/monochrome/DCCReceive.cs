@@ -133,7 +133,7 @@ namespace monochrome
             await WorkerFinished(status, bytesTransferred, elapsed);
         }
 
-        private async Task WorkerFinished(Exception e, ulong bytesTranferred, TimeSpan elapsed)
+        private async Task WorkerFinished(Exception e, ulong bytesTransferred, TimeSpan elapsed)
         {
             // Stop timer if running
             Running = false;
@@ -142,7 +142,7 @@ namespace monochrome
             string msg;
             if (e == null)
             {
-                msg = IRCUtils.TransferSpeedEstimator.FormatFinishedMessage(bytesTranferred, elapsed);
+                msg = IRCUtils.TransferSpeedEstimator.FormatFinishedMessage(bytesTransferred, elapsed);
                 m_delegate.SetProgress(ulong.MaxValue);
             }
             else
@@ -164,10 +164,8 @@ namespace monochrome
         }
 
 
-        private async Task<ulong> WorkerProc(ulong _resumeOffset, CancellationToken aborter, DCCDescription desc)
+        private async Task<ulong> WorkerProc(ulong resumeOffset, CancellationToken aborter, DCCDescription desc)
         {
-            ulong resumeOffset = _resumeOffset;
-
             using (var socket = new NetStream())
             using (aborter.Register(socket.Close)) // an abort ends a pending read or write
             {

@@ -170,8 +170,7 @@ namespace monochrome
                     {
                         if (aborter.IsCancellationRequested) { return bytesSent; }
 
-                        uint used = await file.Read(buffer);
-                        bufferUsed = (int)used;
+                        bufferUsed = (int)await file.Read(buffer);
 
                         if (bufferUsed <= 0) { break; } // done!
 

@@ -65,28 +65,26 @@ namespace monochrome {
                 if (appPath != null) {
                     logPathParent = ExpandRelative(logPathParent, appPath);
                 }
-                string serverPath = server;
 
-                string logFilePath = (context == null) ? "[server]" : context;
+                string logFileName = (context == null) ? "[server]" : context;
 
                 if (prefs.splitLogsByDays) {
-                    logFilePath += ", " + time.ToString("yyyy-MM-dd");
+                    logFileName += ", " + time.ToString("yyyy-MM-dd");
                 }
-                logFilePath += ".txt";
+                logFileName += ".txt";
 
                 char[] invalidChars = Path.GetInvalidFileNameChars();
                 for (int i = 0; ; ) {
-                    int invalidCharPos = logFilePath.IndexOfAny(invalidChars, i);
+                    int invalidCharPos = logFileName.IndexOfAny(invalidChars, i);
                     if (invalidCharPos < 0) {
                         break;
                     }
-                    logFilePath = logFilePath.Substring(0, invalidCharPos) + "_" + logFilePath.Substring(invalidCharPos + 1);
+                    logFileName = logFileName.Substring(0, invalidCharPos) + "_" + logFileName.Substring(invalidCharPos + 1);
                     i = invalidCharPos + 1;
                 }
 
-                string logPath = logPathParent;
-                string logDirPath = System.IO.Path.Combine(logPath, serverPath);
-                string logFileFullPath = System.IO.Path.Combine(logDirPath, logFilePath);
+                string logDirPath = System.IO.Path.Combine(logPathParent, server);
+                string logFileFullPath = System.IO.Path.Combine(logDirPath, logFileName);
                 if (returnLogTarget != null) {
                     returnLogTarget(logFileFullPath);
                 }

@@ -232,9 +232,9 @@ namespace monochrome
 		{
 			string path = (string)pathObj;
 			ulong fileSize;
-			using (System.IO.FileStream mystr = System.IO.File.OpenRead(path))
+			using (System.IO.FileStream stream = System.IO.File.OpenRead(path))
 			{
-				fileSize = (ulong)mystr.Length;
+				fileSize = (ulong)stream.Length;
 			}
 			new DCCSendWindow(this, desc, path, fileSize);
 		}
