@@ -231,8 +231,8 @@ namespace monochrome
             string next = autoComplete.Next(current, reverse);
             if (next != null)
             {
-                string sFormSepends = wordStart == 0 && !Nicks.IsChannel(next, Source.GetACChanTypes()) ? ": " : "";
-                string newText = edText.Substring(0, wordStart) + next + sFormSepends;
+                string nickSuffix = wordStart == 0 && !Nicks.IsChannel(next, Source.GetACChanTypes()) ? ": " : "";
+                string newText = edText.Substring(0, wordStart) + next + nickSuffix;
                 int off = autoCompleteOffsetEnd = newText.Length;
                 newText += endString;
 

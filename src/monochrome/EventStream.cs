@@ -34,8 +34,8 @@ namespace monochrome
         }
         public async Task<object> WaitFor(EventFilter filter, TimeSpan timeout)
         {
-            Func<IRCUtils.IRCEvent, object> filter2 = (ev) => { return filter(ev); };
-            return await WaitFor(filter2, timeout);
+            Func<IRCUtils.IRCEvent, object> funcFilter = (ev) => { return filter(ev); };
+            return await WaitFor(funcFilter, timeout);
         }
 
         public async Task<object> WaitFor(EventFilter filter) { return (await WaitFor(filter, ReplyTimeOut)); }

@@ -16,7 +16,7 @@ namespace monochrome {
             if (!DetectWordEx(text, baseChar, out wordBase, out wordLen, Char.IsSeparator)) {
                 return false;
             }
-            string word = text.Substring(wordBase, (int)wordLen);
+            string word = text.Substring(wordBase, wordLen);
             return URLUtils.IsURL(word);
         }
 

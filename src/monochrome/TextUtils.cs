@@ -96,8 +96,8 @@ namespace monochrome {
             }
             foreach (string item in parts) {
                 try {
-                    ulong item2 = ulong.Parse(item);
-                    if (item2 > 255) {
+                    ulong value = ulong.Parse(item);
+                    if (value > 255) {
                         return false;
                     }
                 } catch {
@@ -126,18 +126,18 @@ namespace monochrome {
         }
         public static LinkedList<string> CharsInString(string s) {
             LinkedList<string> list = new LinkedList<string>();
-            char c = '\0';
-            foreach (char c2 in s) {
-                if (char.IsLowSurrogate(c2)) {
-                    if (c != 0) {
-                        list.AddLast(c.ToString() + c2);
+            char high = '\0';
+            foreach (char c in s) {
+                if (char.IsLowSurrogate(c)) {
+                    if (high != '\0') {
+                        list.AddLast(high.ToString() + c);
                     }
-                    c = '\0';
-                } else if (char.IsHighSurrogate(c2)) {
-                    c = c2;
+                    high = '\0';
+                } else if (char.IsHighSurrogate(c)) {
+                    high = c;
                 } else {
-                    list.AddLast(c2.ToString());
-                    c = '\0';
+                    list.AddLast(c.ToString());
+                    high = '\0';
                 }
             }
             return list;

@@ -9,7 +9,7 @@ namespace monochrome {
             return SplitEx(s, StringUtils.IsWordSeparator);
         }
         public static LinkedList<WordInString> SplitEx(string s, StringUtils.CharFilter filter) {
-            LinkedList<WordInString> arr = new LinkedList<WordInString>();
+            LinkedList<WordInString> words = new LinkedList<WordInString>();
 
             int nWordBase = 0;
             bool fInWord = false;
@@ -19,7 +19,7 @@ namespace monochrome {
                 if (filter(c)) {
                     if (fInWord) {
                         fInWord = false;
-                        arr.AddLast(new WordInString() { Base = nWordBase, Length = i - nWordBase });
+                        words.AddLast(new WordInString() { Base = nWordBase, Length = i - nWordBase });
                     }
                 } else {
                     if (!fInWord) {
@@ -29,11 +29,10 @@ namespace monochrome {
                 }
             }
             if (fInWord) {
-                int nStrLen = s.Length;
-                arr.AddLast(new WordInString() { Base = nWordBase, Length = nStrLen - nWordBase });
+                words.AddLast(new WordInString() { Base = nWordBase, Length = s.Length - nWordBase });
             }
 
-            return arr;
+            return words;
         }
     }
 }

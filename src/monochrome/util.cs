@@ -67,9 +67,9 @@ class BufferUtils
 	public static byte[] resizeBuffer(byte[] buffer, int newsize)
 	{
 		int copySize = Math.Min(buffer.Length, newsize);
-		byte[] n = new byte[newsize];
-		for(int i = 0; i < copySize; ++i) { n[i] = buffer[i]; }
-		return n;
+		byte[] resized = new byte[newsize];
+		for(int i = 0; i < copySize; ++i) { resized[i] = buffer[i]; }
+		return resized;
 	}
 }
 } // namespace monochrome
@@ -156,7 +156,7 @@ public class ServerInstanceData {
 
 	public ServerInstanceData()
 	{
-		PreferencesData Current = PreferencesManager.Current;
+		PreferencesData prefs = PreferencesManager.Current;
 		SubscribedChannels = new Dictionary<string, SubscribedChannel>(IRCUtils.Nicks.Comparer);
 		ExpectedWhoResponses = new IRCUtils.IRCObjectList();
 		ChanTypes = "#";
@@ -164,7 +164,7 @@ public class ServerInstanceData {
 		FloodControl = new FloodControl();
 		FloodQueue = new LinkedList<IRCUtils.IRCCommand>();
 
-		if(Current.useIdent) { IdentName = Current.identName; }
+		if(prefs.useIdent) { IdentName = prefs.identName; }
 		ServerErrorHelper = new IRCUtils.ServerErrorHelper();
 		Modes = 3;
 		ModeSpecs = IRCUtils.ServerModeSpecs.Defaults;

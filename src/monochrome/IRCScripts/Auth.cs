@@ -144,7 +144,7 @@ namespace monochrome.IRCScripts
 			{
 				using (var events = ctx.MakeEventStream())
 				{
-					TimeSpan timeout = TimeSpan.FromSeconds(20);
+					TimeSpan timeout = EventStream.ReplyTimeOut;
 					
 					ctx.Command(new IRCCommand(new string[]{"AUTHENTICATE", "PLAIN"}));
 					

@@ -166,8 +166,8 @@ namespace monochrome.IRCScripts
 		
 		public static async Task<bool> WaitForInviteReply(EventStream stream, string channel, string inviter)
 		{
-			var z = await stream.WaitFor(new ServicesCommands.EventFilter_BotInvite(channel, inviter).Proc);
-			return z is ServicesCommands.ServicesCommandOK;
+			var reply = await stream.WaitFor(new ServicesCommands.EventFilter_BotInvite(channel, inviter).Proc);
+			return reply is ServicesCommands.ServicesCommandOK;
 		}
 		
 		public static async Task<bool> TryInviteHandler(IScriptContext context, string channel, string inviteHandler)

@@ -240,19 +240,19 @@ namespace monochrome.IRCScripts
 
 			public object Proc(IRCEvent ev)
 			{
-				var loop = new System.Collections.Generic.LinkedList<string>();
+				var resolved = new System.Collections.Generic.LinkedList<string>();
 				foreach (var i in m_remaining)
 				{
 					var message = ChannelJoinCommands.StatusHelper(i, ev);
 					if (message != null)
 					{
-						loop.AddLast(i);
+						resolved.AddLast(i);
 						if (m_toInvite != null && message is ChannelJoinCommands.JoinFailure_InviteOnly)
 							m_toInvite.Add(i); // user needs to be /invited manually
 					}
 				}
 
-				foreach (var i in loop)
+				foreach (var i in resolved)
 					m_remaining.Remove(i);
 				
 				if (m_remaining.Count == 0)
@@ -305,14 +305,14 @@ namespace monochrome.IRCScripts
 		{
 			var waitPrefix = "wait ";
 			var sentCommand = false;
-			foreach (var strUser in m_param.ExtraStartupCommands)
+			foreach (var line in m_param.ExtraStartupCommands)
 			{
-				if (strUser.StartsWith(waitPrefix))
+				if (line.StartsWith(waitPrefix))
 				{
 					int waitMs = 0;
 					try
 					{
-						waitMs = Convert.ToInt32(strUser.Substring(waitPrefix.Length));
+						waitMs = Convert.ToInt32(line.Substring(waitPrefix.Length));
 					}
 					catch {}
 
@@ -328,7 +328,7 @@ namespace monochrome.IRCScripts
 					
 					using (var stream = context.MakeEventStream())
 					{
-						var cmd = IRCCommand.MakeAuthCommand(strUser);
+						var cmd = IRCCommand.MakeAuthCommand(line);
 						context.CommandFloodable(cmd);
 						if (cmd.MsgTargetNick != null)
 						{

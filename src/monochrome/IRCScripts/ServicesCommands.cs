@@ -65,12 +65,12 @@ namespace monochrome.IRCScripts
             {
                 if (IsServiceMsg(ev, m_source))
                 {
-                    var what = ev.Data[1];
-                    if (Lingustics.IsMsgPasswordIncorrect(what))
+                    var msg = ev.Data[1];
+                    if (Lingustics.IsMsgPasswordIncorrect(msg))
                         throw new PasswordIncorrect();
-                    if (Lingustics.IsMsgNickNotRegistered(what))
+                    if (Lingustics.IsMsgNickNotRegistered(msg))
                         throw new NickNotRegistered();
-                    if (Lingustics.IsMsgSuccessfullyIdentified(what))
+                    if (Lingustics.IsMsgSuccessfullyIdentified(msg))
                         return new ServicesCommandOK();
                     return null;
                 }
@@ -81,10 +81,10 @@ namespace monochrome.IRCScripts
             {
                 if (IsServiceMsg(ev, m_source))
                 {
-                    var what = ev.Data[1];
-                    if (Lingustics.IsMsgPasswordIncorrect(what))
+                    var msg = ev.Data[1];
+                    if (Lingustics.IsMsgPasswordIncorrect(msg))
                         throw new PasswordIncorrect();
-                    if (Lingustics.IsMsgNickNotRegistered(what))
+                    if (Lingustics.IsMsgNickNotRegistered(msg))
                         throw new NickNotRegistered();
                     return new ServicesCommandOK();
                 }
