@@ -80,12 +80,12 @@ namespace monochrome
 
         public static void SetDefaultServer(string defaultServer)
         {
-            XmlNode serverNode = OpenServerListNode();
-            XmlNode defaultServerNode = serverNode.SelectSingleNode("defaultServer");
+            XmlNode serverList = OpenServerListNode();
+            XmlNode defaultServerNode = serverList.SelectSingleNode("defaultServer");
             if (defaultServerNode == null)
             {
-                defaultServerNode = serverNode.OwnerDocument.CreateElement("defaultServer");
-                serverNode.AppendChild(defaultServerNode);
+                defaultServerNode = serverList.OwnerDocument.CreateElement("defaultServer");
+                serverList.AppendChild(defaultServerNode);
             }
             XmlAttribute attr = defaultServerNode.Attributes.GetNamedItem("value") as XmlAttribute;
             if (attr == null)
@@ -96,7 +96,7 @@ namespace monochrome
             if (attr.Value != defaultServer)
             {
                 attr.Value = defaultServer;
-                PreferencesManager.SetPreferencesXML(serverNode.OwnerDocument);
+                PreferencesManager.SetPreferencesXML(serverList.OwnerDocument);
             }
         }
 

@@ -6,12 +6,12 @@ namespace monochrome {
         public static void WriteStructField(XmlNode node, string name, string value) {
             XmlDocument doc = node.OwnerDocument;
             XmlElement entry = doc.CreateElement("entry");
-            XmlAttribute attrName = doc.CreateAttribute("name");
-            attrName.Value = XmlConvert.EncodeName(name);
-            entry.Attributes.Append(attrName);
-            attrName = doc.CreateAttribute("value");
-            attrName.Value = value;
-            entry.Attributes.Append(attrName);
+            XmlAttribute attr = doc.CreateAttribute("name");
+            attr.Value = XmlConvert.EncodeName(name);
+            entry.Attributes.Append(attr);
+            attr = doc.CreateAttribute("value");
+            attr.Value = value;
+            entry.Attributes.Append(attr);
             node.AppendChild(entry);
         }
 
@@ -20,8 +20,8 @@ namespace monochrome {
             foreach (XmlNode entry in node.ChildNodes) {
                 if (entry.Name == "entry") {
                     if (entry.Attributes?.GetNamedItem("name") is XmlAttribute nameAttr) {
-                        if (entry.Attributes?.GetNamedItem("value") is XmlAttribute inValAttr) {
-                            output.Add(XmlConvert.DecodeName(nameAttr.Value), inValAttr.Value);
+                        if (entry.Attributes?.GetNamedItem("value") is XmlAttribute valueAttr) {
+                            output.Add(XmlConvert.DecodeName(nameAttr.Value), valueAttr.Value);
                         }
                     }
                 }
